@@ -271,19 +271,14 @@ namespace JPK
                                             // open on the shared connection.
                                             rec.Close();
                                             string faktura = string.Empty;
-                                            // If the line carries no invoice text of its own, an
-                                            // invoice reference is built as IDENT/NR/ROK, but only
-                                            // when all three parts are non-null. For example,
-                                            // "FV", 12 and 2016 give "FV/12/2016".
-                                            if (fbrec.IsDBNull(fbrec.GetOrdinal("faktura")) || fbrec.GetString(fbrec.GetOrdinal("faktura")).Trim().Length == 0)
-                                            {
-                                                if (!fbrec.IsDBNull(fbrec.GetOrdinal("IDENT_FAKT"))
-                                                    && !fbrec.IsDBNull(fbrec.GetOrdinal("NR_FAKT"))
-                                                    && !fbrec.IsDBNull(fbrec.GetOrdinal("ROK_FAKT")))
-                                                    faktura = fbrec.GetString(fbrec.GetOrdinal("IDENT_FAKT")).Trim() + "/" + fbrec.GetInt32(fbrec.GetOrdinal("NR_FAKT")).ToString() + "/" + fbrec.GetInt32(fbrec.GetOrdinal("ROK_FAKT")).ToString();
-                                            }
-                                            else
-                                                faktura = fbrec.GetString(fbrec.GetOrdinal("faktura")).Trim();
+                                            // A line that names an invoice (IDENT, NR and ROK all
+                                            // non-null) gets that invoice's number from
+                                            // pobierzNumerFaktury: its printed number, or e.g.
+                                            // "FV/12/2016". Otherwise the reference stays empty.
+                                            if (!fbrec.IsDBNull(fbrec.GetOrdinal("IDENT_FAKT"))
+                                                && !fbrec.IsDBNull(fbrec.GetOrdinal("NR_FAKT"))
+                                                && !fbrec.IsDBNull(fbrec.GetOrdinal("ROK_FAKT")))
+                                                faktura = pobierzNumerFaktury(fbrec.GetString(fbrec.GetOrdinal("IDENT_FAKT")), fbrec.GetInt32(fbrec.GetOrdinal("NR_FAKT")), fbrec.GetInt32(fbrec.GetOrdinal("ROK_FAKT")), zbytwoda);
                                             // Each statement line becomes one WyciagWiersz.
                                             // licznikSz counts exactly these elements, and that
                                             // count is reported as LiczbaWierszy in the control
@@ -519,15 +514,10 @@ namespace JPK
                                                     nabywca = RemoveSpecialChar(nabywca);
                                                     rec.Close();
                                                     string faktura = string.Empty;
-                                                    if (fbrec.IsDBNull(fbrec.GetOrdinal("faktura")) || fbrec.GetString(fbrec.GetOrdinal("faktura")).Trim().Length == 0)
-                                                    {
-                                                        if (!fbrec.IsDBNull(fbrec.GetOrdinal("IDENT_FAKT"))
-                                                            && !fbrec.IsDBNull(fbrec.GetOrdinal("NR_FAKT"))
-                                                            && !fbrec.IsDBNull(fbrec.GetOrdinal("ROK_FAKT")))
-                                                            faktura = fbrec.GetString(fbrec.GetOrdinal("IDENT_FAKT")).Trim() + "/" + fbrec.GetInt32(fbrec.GetOrdinal("NR_FAKT")).ToString() + "/" + fbrec.GetInt32(fbrec.GetOrdinal("ROK_FAKT")).ToString();
-                                                    }
-                                                    else
-                                                        faktura = fbrec.GetString(fbrec.GetOrdinal("faktura")).Trim();
+                                                    if (!fbrec.IsDBNull(fbrec.GetOrdinal("IDENT_FAKT"))
+                                                        && !fbrec.IsDBNull(fbrec.GetOrdinal("NR_FAKT"))
+                                                        && !fbrec.IsDBNull(fbrec.GetOrdinal("ROK_FAKT")))
+                                                        faktura = pobierzNumerFaktury(fbrec.GetString(fbrec.GetOrdinal("IDENT_FAKT")), fbrec.GetInt32(fbrec.GetOrdinal("NR_FAKT")), fbrec.GetInt32(fbrec.GetOrdinal("ROK_FAKT")), zbytwoda);
                                                     s.WriteLine("		<ns:WyciagWiersz typ=\"G\">");
                                                     s.WriteLine("		 <ns:NumerWiersza>" + fbrec.GetString(fbrec.GetOrdinal("POZYCJA")) + "</ns:NumerWiersza>");
                                                     s.WriteLine("		 <ns:DataOperacji>" + fbrec.GetDateTime(fbrec.GetOrdinal("DATA_W")).ToString("yyyy-MM-dd") + "</ns:DataOperacji>");
