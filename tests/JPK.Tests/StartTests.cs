@@ -50,6 +50,8 @@ namespace JPK.Tests
         [Fact]
         public void Start_WithEncryptedPassword_ConnectsWithTheDecodedOne()
         {
+            Db.Exec("delete from fk_typy_rap where id = 903");
+            Db.Insert("FK_TYPY_RAP", new { ID = 903, TYP_RAP = "T903", OPIS_RAP = "Rachunek", IBAN = "PL61109010140000071219812874", WALUTA = "PLN" });
             Settings["OpcjeSzyfrowanie"] = true;
             // "jpk" shifted up by the first characters of the key, "201"
             Settings["BazaHaslo"] = "\u009c\u00a0\u009c";
@@ -57,7 +59,7 @@ namespace JPK.Tests
             var f = Start();
 
             Assert.EndsWith(";Password=jpk;", f.getDBCSconnection());
-            Assert.True(Accounts(f).Length > 1);
+            Assert.Contains("T903|PL61109010140000071219812874|PLN", Accounts(f));
         }
     }
 }
