@@ -7,7 +7,6 @@ using System.Reflection;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using FirebirdSql.Data.FirebirdClient;
-using JPK;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -22,7 +21,7 @@ namespace JPK.Tests
     public abstract class TestBase : IDisposable
     {
         protected readonly string Dir = Path.Combine(Path.GetTempPath(), "jpk-test-" + Guid.NewGuid().ToString("N"));
-        protected readonly List<frmMain> Forms = new List<frmMain>();
+        private readonly List<frmMain> Forms = new List<frmMain>();
 
         protected TestBase()
         {
@@ -48,6 +47,15 @@ namespace JPK.Tests
             return f;
         }
 
+        /// <summary>Clears the month of from; shows the form on the tab, with the range from..to, the whole month when to is left out.</summary>
+        protected frmMain Open(string tab, DateTime from, DateTime? to = null)
+        {
+            Db.Clear(from);
+            var f = Start(tab);
+            Range(f, from, to ?? from.AddMonths(1).AddDays(-1));
+            return f;
+        }
+
         protected static T Get<T>(frmMain f, string field) =>
             (T)typeof(frmMain).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
 
@@ -58,9 +66,9 @@ namespace JPK.Tests
         }
 
         /// <summary>Presses a button of the form with the dialogs answered; returns the texts of the message boxes.</summary>
-        protected static List<string> Click(frmMain f, string button, bool save = true)
+        protected static List<string> Click(frmMain f, string button)
         {
-            using (var d = new Dialogs(save)) { Get<Button>(f, button).PerformClick(); return d.Seen; }
+            using (var d = new Dialogs(save: true)) { Get<Button>(f, button).PerformClick(); return d.Seen; }
         }
 
         protected string[] Files() => Directory.GetFiles(Dir).OrderBy(x => x).ToArray();

@@ -7,15 +7,12 @@ namespace JPK.Tests
 {
     public class JpkFaTests : TestBase
     {
-        /// <summary>Clears the month and sets NETTO_BRUTTO (no row when null); shows the form on tab Faktury with that month.</summary>
+        /// <summary>Sets NETTO_BRUTTO (no row when null); the form on tab Faktury with the month.</summary>
         frmMain Month(DateTime month, string nettoBrutto = null)
         {
-            Db.Clear(month);
             Db.Exec("delete from parametry where nazwa_parametr = 'NETTO_BRUTTO'");
             if (nettoBrutto != null) Db.Insert("PARAMETRY", new { NAZWA_PARAMETR = "NETTO_BRUTTO", WARTOSC_PARAMETR = nettoBrutto });
-            var f = Start("tabFaktury");
-            Range(f, month, month.AddMonths(1).AddDays(-1));
-            return f;
+            return Open("tabFaktury", month);
         }
 
         static object Sumy(decimal netto, decimal vat) => new { WARTOSC = netto, WARTOSC_VAT = vat, WARTOSC_BRUTTO = netto + vat };

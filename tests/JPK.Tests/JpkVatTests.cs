@@ -8,13 +8,10 @@ namespace JPK.Tests
 {
     public class JpkVatTests : TestBase
     {
-        /// <summary>Clears the month, shows the form on tab VAT with that month and the version chosen.</summary>
         frmMain Month(DateTime month, int version)
         {
-            Db.Clear(month);
-            var f = Start("tabVAT");
+            var f = Open("tabVAT", month);
             Get<ComboBox>(f, "cbverVAT").SelectedIndex = version;
-            Range(f, month, month.AddMonths(1).AddDays(-1));
             return f;
         }
 

@@ -7,21 +7,13 @@ namespace JPK.Tests
 {
     public class Vat7Tests : TestBase
     {
-        frmMain Month(DateTime from, DateTime to)
-        {
-            Db.Clear(from);
-            var f = Start("tabVAT7");
-            Range(f, from, to);
-            return f;
-        }
-
         static string[] P(XElement root, params string[] names) => names.Select(n => root.Descendants(n).SingleOrDefault()?.Value).ToArray();
 
         [Theory, InlineData(true), InlineData(false)]
         public void Vat7_SumsTheMonthByRate(bool woda)
         {
             var month = new DateTime(2034, woda ? 1 : 2, 1);
-            var f = Month(month, month.AddMonths(1).AddDays(-1));
+            var f = Open("tabVAT7", month);
             Settings["ZBYTwoda"] = woda;
             DateTime d = month.AddDays(5);
             int nr = month.Month * 100;
@@ -45,7 +37,7 @@ namespace JPK.Tests
         public void Vat7_RangeThatIsNotOneWholeMonth_IsRefused()
         {
             var month = new DateTime(2034, 3, 1);
-            var f = Month(month, month.AddDays(27));
+            var f = Open("tabVAT7", month, month.AddDays(27));
 
             var seen = Click(f, "cmdVAT7");
 
@@ -57,7 +49,7 @@ namespace JPK.Tests
         public void Vat7_RoundsToWholeUnitsWhenSet(bool round, string net, string vat)
         {
             var month = new DateTime(2034, round ? 5 : 4, 1);
-            var f = Month(month, month.AddMonths(1).AddDays(-1));
+            var f = Open("tabVAT7", month);
             Settings["VAT7Rount"] = round;
             Db.Faktura(true, month, "FV", month.Month * 100);
             Db.Linia(true, month, "FV", month.Month * 100, "23%", 0.23m, 100.40m);
