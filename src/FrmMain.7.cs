@@ -18,14 +18,18 @@ namespace JPK
         /// <summary>
         /// Sums the net, VAT and gross amounts of one invoice's lines at a single VAT rate, within
         /// the caller's transaction. A NULL sum, which is what the database returns when no line
-        /// matches, becomes 0.
+        /// matches, becomes 0. ZBYTwoda reads faktura2, otherwise sm_faktura2.
         /// </summary>
         public TKwoty pobierzWartoscNetto(ref FbConnection _conn, ref FbTransaction _tr, string _ident, int _nr, int _rok, decimal _stawka)
         {
             TKwoty _ret = new TKwoty();
             FbCommand _command = _conn.CreateCommand();
             _command.Transaction = _tr;
-            _command.CommandText = @"select sum(wartosc),sum(wartosc_vat),sum(wartosc_brutto) from faktura2
+            if (JPK.Properties.Settings.Default.ZBYTwoda)
+                _command.CommandText = @"select sum(wartosc),sum(wartosc_vat),sum(wartosc_brutto) from faktura2
+                                                where ident_fakt=@ident and nr_fakt=@nr and rok_fakt=@rok and vat=@vat";
+            else
+                _command.CommandText = @"select sum(wartosc),sum(wartosc_vat),sum(wartosc_brutto) from sm_faktura2
                                                 where ident_fakt=@ident and nr_fakt=@nr and rok_fakt=@rok and vat=@vat";
             _command.Parameters.Clear();
             _command.Parameters.Add("ident", _ident);

@@ -43,9 +43,8 @@ namespace JPK.Tests
             Assert.Equal("Wodna 5 00-001 Warszawa", V(fa, "P_3D"));
             Assert.Equal("5250000000", V(fa, "P_5B"));
             Assert.Equal(d.AddDays(-1).ToString("yyyy-MM-dd"), V(fa, "P_6"));
-            if (woda)
-                Assert.Equal(new[] { "100", "23", "50", "4", "0", "0", "0" },
-                    new[] { "P_13_1", "P_14_1", "P_13_2", "P_14_2", "P_13_3", "P_14_3", "P_13_6" }.Select(p => V(fa, p)));
+            Assert.Equal(new[] { "100", "23", "50", "4", "0", "0", "0" },
+                new[] { "P_13_1", "P_14_1", "P_13_2", "P_14_2", "P_13_3", "P_14_3", "P_13_6" }.Select(p => V(fa, p)));
             Assert.Equal("177", V(fa, "P_15").Trim());
             Assert.Equal("VAT", V(fa, "RodzajFaktury"));
             Assert.Equal("1", All(root, "LiczbaFaktur").Single().Value);
