@@ -12,12 +12,13 @@ namespace JPK
     {
         /// <summary>
         /// Writes a JPK_FA invoice file for invoices whose issue date falls between _oddata and
-        /// _dodata, both inclusive and compared by date only. It returns the generated default file
-        /// name, not the path the user picked, or an empty string if the save dialog is cancelled.
+        /// _dodata, both inclusive and compared by date only. It returns the path picked in the save
+        /// dialog, or an empty string if the save dialog is cancelled.
         /// </summary>
         public string eksportFA(DateTime _oddata, DateTime _dodata)
         {
             string strTargetFile = String.Empty;
+            FbConnection conn = null;
             try
             {
                 // Amounts must use a dot as the decimal separator whatever the machine's culture,
@@ -73,7 +74,7 @@ namespace JPK
                     sw.WriteLine("\t</ns:Naglowek>");
                     sw.WriteLine("\t<ns:Podmiot1>");
                     sw.WriteLine("\t\t<ns:IdentyfikatorPodmiotu>");
-                    // Only the full name is escaped. The other seller settings are written raw, so
+                    // The full name and the address are escaped. NIP and REGON are written raw, so
                     // they must not contain &, < or >.
                     sw.WriteLine(String.Concat("\t\t <def:NIP>", JPK.Properties.Settings.Default.NIP, "</def:NIP>"));
                     sw.WriteLine(String.Concat("\t\t <def:PelnaNazwa>", SecurityElement.Escape(JPK.Properties.Settings.Default.NazwaPelna), "</def:PelnaNazwa>"));
@@ -81,19 +82,18 @@ namespace JPK
                     sw.WriteLine("\t\t</ns:IdentyfikatorPodmiotu>");
                     sw.WriteLine("\t\t<ns:AdresPodmiotu>");
 
-                    sw.WriteLine(String.Concat("\t\t <def:KodKraju>", JPK.Properties.Settings.Default.KodKraju, "</def:KodKraju>"));
-                    sw.WriteLine(String.Concat("\t\t <def:Wojewodztwo>", JPK.Properties.Settings.Default.Wojewodztwo, "</def:Wojewodztwo>"));
-                    sw.WriteLine(String.Concat("\t\t <def:Powiat>", JPK.Properties.Settings.Default.Powiat, "</def:Powiat>"));
-                    sw.WriteLine(String.Concat("\t\t <def:Gmina>", JPK.Properties.Settings.Default.Gmina, "</def:Gmina>"));
-                    sw.WriteLine(String.Concat("\t\t <def:Ulica>", JPK.Properties.Settings.Default.Ulica, "</def:Ulica>"));
-                    sw.WriteLine(String.Concat("\t\t <def:NrDomu>", JPK.Properties.Settings.Default.NrDomu, "</def:NrDomu>"));
-                    sw.WriteLine(String.Concat("\t\t <def:Miejscowosc>", JPK.Properties.Settings.Default.Miejscowosc, "</def:Miejscowosc>"));
-                    sw.WriteLine(String.Concat("\t\t <def:KodPocztowy>", JPK.Properties.Settings.Default.KodPocztowy, "</def:KodPocztowy>"));
-                    sw.WriteLine(String.Concat("\t\t <def:Poczta>", JPK.Properties.Settings.Default.Poczta, "</def:Poczta>"));
+                    sw.WriteLine(String.Concat("\t\t <def:KodKraju>", SecurityElement.Escape(JPK.Properties.Settings.Default.KodKraju), "</def:KodKraju>"));
+                    sw.WriteLine(String.Concat("\t\t <def:Wojewodztwo>", SecurityElement.Escape(JPK.Properties.Settings.Default.Wojewodztwo), "</def:Wojewodztwo>"));
+                    sw.WriteLine(String.Concat("\t\t <def:Powiat>", SecurityElement.Escape(JPK.Properties.Settings.Default.Powiat), "</def:Powiat>"));
+                    sw.WriteLine(String.Concat("\t\t <def:Gmina>", SecurityElement.Escape(JPK.Properties.Settings.Default.Gmina), "</def:Gmina>"));
+                    sw.WriteLine(String.Concat("\t\t <def:Ulica>", SecurityElement.Escape(JPK.Properties.Settings.Default.Ulica), "</def:Ulica>"));
+                    sw.WriteLine(String.Concat("\t\t <def:NrDomu>", SecurityElement.Escape(JPK.Properties.Settings.Default.NrDomu), "</def:NrDomu>"));
+                    sw.WriteLine(String.Concat("\t\t <def:Miejscowosc>", SecurityElement.Escape(JPK.Properties.Settings.Default.Miejscowosc), "</def:Miejscowosc>"));
+                    sw.WriteLine(String.Concat("\t\t <def:KodPocztowy>", SecurityElement.Escape(JPK.Properties.Settings.Default.KodPocztowy), "</def:KodPocztowy>"));
+                    sw.WriteLine(String.Concat("\t\t <def:Poczta>", SecurityElement.Escape(JPK.Properties.Settings.Default.Poczta), "</def:Poczta>"));
                     sw.WriteLine("\t\t</ns:AdresPodmiotu>");
                     sw.WriteLine("\t</ns:Podmiot1>");
 
-                    FbConnection conn = null;
                     FbTransaction trans = null;
                     string _select;
                     // The connection and its transaction are opened only after the header has been
@@ -199,9 +199,9 @@ namespace JPK
                             cmdODB.Parameters.Add("rok", reader.GetInt32(reader.GetOrdinal("ROK_FAKT")));
                         }
                         FbDataReader readerODB = cmdODB.ExecuteReader();
-                        // The result of Read is not checked. If there is no buyer row, the first
-                        // column access below throws and ends the whole export.
-                        readerODB.Read();
+                        // With no buyer row, the name and address stay empty and get the
+                        // placeholders below, and P_5B is left out.
+                        bool _jest_odbiorca = readerODB.Read();
                         DateTime _dataw, _datas;
                         _dataw = reader.GetDateTime(reader.GetOrdinal("data_w"));
                         _datas = reader.GetDateTime(reader.GetOrdinal("data_s"));
@@ -222,7 +222,7 @@ namespace JPK
                         short _czy_nab = -1;
                         // A NULL czy_nab counts as 0, so the recipient's own name and address are
                         // used instead of the separate buyer (n_) fields.
-                        if (!readerODB.IsDBNull(readerODB.GetOrdinal("czy_nab"))) _czy_nab = readerODB.GetInt16(readerODB.GetOrdinal("czy_nab"));
+                        if (_jest_odbiorca && !readerODB.IsDBNull(readerODB.GetOrdinal("czy_nab"))) _czy_nab = readerODB.GetInt16(readerODB.GetOrdinal("czy_nab"));
                         else _czy_nab = 0;
                         if (_czy_nab == 1)
                         {
@@ -248,7 +248,7 @@ namespace JPK
                                              + readerODB.GetString(readerODB.GetOrdinal("N_ULICA_NR")).Trim();
                             }
                         }
-                        else
+                        else if (_jest_odbiorca)
                         {
 
                             // In the ZBYTwoda branch, a company name made of the nazwa1 to nazwa5
@@ -313,7 +313,7 @@ namespace JPK
                         // The buyer's tax number element is left out entirely when it is NULL or
                         // blank, instead of being written empty.
                         int _nip_ord = readerODB.GetOrdinal("NIP");
-                        if(!readerODB.IsDBNull(_nip_ord) && readerODB.GetString(_nip_ord).Trim().Length > 0)
+                        if(_jest_odbiorca && !readerODB.IsDBNull(_nip_ord) && readerODB.GetString(_nip_ord).Trim().Length > 0)
                             sw.WriteLine(String.Concat("\t\t <ns:P_5B>", RemoveUnwantedChar(readerODB.GetString(_nip_ord).Trim()), "</ns:P_5B>"));
                         sw.WriteLine(String.Concat("\t\t <ns:P_6>", _datas.ToString("yyyy-MM-dd"), "</ns:P_6>"));
                         // Net and VAT amounts are fetched separately for each rate: 23%, 8%, 5%
@@ -367,10 +367,8 @@ namespace JPK
                             cmdPodstawaKorekty.Parameters.Add("nr", reader.GetInt32(reader.GetOrdinal("NR_FAKT")));
                             cmdPodstawaKorekty.Parameters.Add("rok", reader.GetInt32(reader.GetOrdinal("ROK_FAKT")));
                             FbDataReader readerPodstawaKorekty = cmdPodstawaKorekty.ExecuteReader();
-                            // As with the buyer query, the result of Read is not checked. A
-                            // correction with no kfaktura row throws here.
-                            readerPodstawaKorekty.Read();
-                            if (readerPodstawaKorekty.GetString(0).Trim().Length > 0)
+                            // A correction with no kfaktura row has no reason either.
+                            if (readerPodstawaKorekty.Read() && readerPodstawaKorekty.GetString(0).Trim().Length > 0)
                             {
                                 sw.WriteLine(String.Concat("\t\t <ns:PrzyczynaKorekty>", SecurityElement.Escape(readerPodstawaKorekty.GetString(0).Trim()), "</ns:PrzyczynaKorekty>"));
                             }
@@ -403,7 +401,7 @@ namespace JPK
                             }
                             else
                                 _faKorygowana = readerFaKorygowana.GetString(readerFaKorygowana.GetOrdinal("faktura")).Trim();
-                            sw.WriteLine(String.Concat("\t\t <ns:NrFaKorygowanej>", _faKorygowana, "</ns:NrFaKorygowanej>"));
+                            sw.WriteLine(String.Concat("\t\t <ns:NrFaKorygowanej>", SecurityElement.Escape(_faKorygowana), "</ns:NrFaKorygowanej>"));
                             readerFaKorygowana.Close();
                             cmdFaKorygowana.Dispose();
 
@@ -478,9 +476,8 @@ namespace JPK
                     cmdCtrl.Parameters.Add("data_w2", _dodata.Date);
                     FbDataReader readerCtrl = cmdCtrl.ExecuteReader();
                     readerCtrl.Read();
-                    // If the period has no invoices, SUM returns NULL and GetDecimal throws here,
-                    // after all the invoice elements have already been written.
-                    sw.WriteLine(String.Concat("\t\t <ns:WartoscFaktur>", readerCtrl.GetDecimal(2).ToString(numberFormatInfo), "</ns:WartoscFaktur>"));
+                    // If the period has no invoices, SUM returns NULL, which is written as 0.
+                    sw.WriteLine(String.Concat("\t\t <ns:WartoscFaktur>", (readerCtrl.IsDBNull(2) ? 0 : readerCtrl.GetDecimal(2)).ToString(numberFormatInfo), "</ns:WartoscFaktur>"));
                     readerCtrl.Close();
                     sw.WriteLine("\t\t</ns:FakturaCtrl>");
                     sw.WriteLine("\t\t<ns:StawkiPodatku>");
@@ -623,7 +620,7 @@ namespace JPK
                     {
                         // This control sum uses the same filter as the line query. Unlike
                         // WartoscFaktur, it takes the net sum (column 0). If there are no lines,
-                        // SUM returns NULL and GetDecimal throws.
+                        // SUM returns NULL, which is written as 0.
                         cmdWierszCtrl.CommandText = @"select
                                             sum(f.wartosc) as wartosc,
                                             sum(f.wartosc_vat) as wartosc_vat,
@@ -655,7 +652,7 @@ namespace JPK
                     cmdWierszCtrl.Parameters.Add("data_w2", _dodata.Date);
                     FbDataReader readerWierszCtrl = cmdWierszCtrl.ExecuteReader();
                     readerWierszCtrl.Read();
-                    sw.WriteLine(String.Concat("\t\t <ns:WartoscWierszyFaktur>", (readerWierszCtrl.GetDecimal(0)).ToString(numberFormatInfo), "</ns:WartoscWierszyFaktur>"));
+                    sw.WriteLine(String.Concat("\t\t <ns:WartoscWierszyFaktur>", (readerWierszCtrl.IsDBNull(0) ? 0 : readerWierszCtrl.GetDecimal(0)).ToString(numberFormatInfo), "</ns:WartoscWierszyFaktur>"));
                     readerWierszCtrl.Close();
                     sw.WriteLine("\t\t</ns:FakturaWierszCtrl>");
                     sw.WriteLine("</ns:JPK>");
@@ -663,16 +660,17 @@ namespace JPK
                     // The transaction is never committed. Only reads are made, so closing the
                     // connection simply ends it.
                     conn.Close();
-                    // The return value is the default name, even if the user chose a different
-                    // file in the dialog. The confirmation message shows that same name.
-                    strTargetFile = _tmp_filename;
+                    // The return value is the file chosen in the dialog, the one written. The
+                    // confirmation message shows that same name.
+                    strTargetFile = saveVATDlg.FileName;
                     GC.Collect();
-                    MessageBox.Show(String.Format("Zapisano plik - {0}", _tmp_filename), "Informacja");
+                    MessageBox.Show(String.Format("Zapisano plik - {0}", strTargetFile), "Informacja");
                 }
 
             }
             finally
             {
+                if (conn != null) conn.Close();
                 Cursor.Current = Cursors.Default;
                 tabJPK.Enabled = true;
             }

@@ -14,8 +14,8 @@ namespace JPK
 
         /// <summary>
         /// Returns the invoice number for the key (ident, nr, rok): the stored "faktura" text
-        /// trimmed, or "ident/nr/rok" built from the row when it is null or blank. trybwoda reads
-        /// faktura1, otherwise sm_faktura1.
+        /// trimmed, or "ident/nr/rok" built from the row when it is null or blank, or an empty string
+        /// when there is no such row. trybwoda reads faktura1, otherwise sm_faktura1.
         /// </summary>
         private string pobierzNumerFaktury(string _ident, int _nr, int _rok, bool trybwoda)
         {
@@ -48,11 +48,10 @@ namespace JPK
 
             FbDataReader reader = cmd.ExecuteReader();
 
-            // The result of Read() is not checked, so with no matching row the reads below throw
-            // instead of returning an empty string.
-            reader.Read();
-
-            if (reader.IsDBNull(reader.GetOrdinal("faktura")) || reader.GetString(reader.GetOrdinal("faktura")).Trim().Length==0)
+            // With no matching row the number stays an empty string.
+            if (!reader.Read())
+                _faktura = string.Empty;
+            else if (reader.IsDBNull(reader.GetOrdinal("faktura")) || reader.GetString(reader.GetOrdinal("faktura")).Trim().Length==0)
             {
                 // Example: ident "FW ", nr 15, rok 2023 gives "FW/15/2023".
                 _faktura = reader.GetString(reader.GetOrdinal("IDENT_FAKT")).Trim() + "/" +

@@ -100,14 +100,12 @@ namespace JPK
                         tr = cn.BeginTransaction();
                         while (fbr.Read())
                         {
-                            // The file name is built from the document type, the report date and
-                            // the current time to the second. For example, TYP_DOW "WB1" on
-                            // 2016-05-31 exported at 14:03:07 gives
-                            // JPK_WB_WB1_20160531_yyyyMMdd_140307.xml, where yyyyMMdd is today's
-                            // date. Two reports with the same type and date written within the
-                            // same second get the same name, and the second file overwrites the
-                            // first because append is false.
-                            plik = string.Format("JPK_WB_{0}_{1}_{2}.xml", fbr.GetString(fbr.GetOrdinal("TYP_DOW")), fbr.GetDateTime(fbr.GetOrdinal("DATA_DOW")).ToString("yyyyMMdd"), DateTime.Now.ToString("yyyyMMdd_HHmmss"));
+                            // The file name is built from the report key (type, date, code and
+                            // number) and the current time to the second. For example, TYP_DOW
+                            // "WB1", KOD_DOW "WB", NR_DOW 3 on 2016-05-31 exported at 14:03:07 gives
+                            // JPK_WB_WB1_20160531_WB_3_yyyyMMdd_140307.xml, where yyyyMMdd is
+                            // today's date, so two reports never share a file.
+                            plik = string.Format("JPK_WB_{0}_{1}_{2}_{3}_{4}.xml", fbr.GetString(fbr.GetOrdinal("TYP_DOW")), fbr.GetDateTime(fbr.GetOrdinal("DATA_DOW")).ToString("yyyyMMdd"), fbr.GetString(fbr.GetOrdinal("KOD_DOW")).Trim(), fbr.GetInt32(fbr.GetOrdinal("NR_DOW")), DateTime.Now.ToString("yyyyMMdd_HHmmss"));
                             // The path is joined with a literal backslash, so the output directory
                             // must be a Windows path without a trailing separator.
                             // GetDirectoryName already strips the trailing separator except at a
@@ -136,23 +134,22 @@ namespace JPK
                                 s.WriteLine("	</ns:Naglowek>");
                                 s.WriteLine("	<ns:Podmiot1>");
                                 s.WriteLine("		<ns:IdentyfikatorPodmiotu>");
-                                // Company header values from settings are written without XML
-                                // escaping. A setting containing &, < or > produces a file that is
-                                // not well-formed.
+                                // The company name and address from settings are escaped, so
+                                // &, < or > in them keep the file well-formed.
                                 s.WriteLine("		 <def:NIP>" + Properties.Settings.Default.NIP + "</def:NIP>");
-                                s.WriteLine("		 <def:PelnaNazwa>" + Properties.Settings.Default.NazwaPelna + "</def:PelnaNazwa>");
+                                s.WriteLine("		 <def:PelnaNazwa>" + System.Security.SecurityElement.Escape(Properties.Settings.Default.NazwaPelna) + "</def:PelnaNazwa>");
                                 s.WriteLine("		 <def:REGON>" + Properties.Settings.Default.REGON + "</def:REGON>");
                                 s.WriteLine("		</ns:IdentyfikatorPodmiotu>");
                                 s.WriteLine("		<ns:AdresPodmiotu>");
-                                s.WriteLine("		 <def:KodKraju>" + Properties.Settings.Default.KodKraju + "</def:KodKraju>");
-                                s.WriteLine("		 <def:Wojewodztwo>" + Properties.Settings.Default.Wojewodztwo + "</def:Wojewodztwo>");
-                                s.WriteLine("		 <def:Powiat>" + Properties.Settings.Default.Powiat + "</def:Powiat>");
-                                s.WriteLine("		 <def:Gmina>" + Properties.Settings.Default.Gmina + "</def:Gmina>");
-                                s.WriteLine("		 <def:Ulica>" + Properties.Settings.Default.Ulica + "</def:Ulica>");
-                                s.WriteLine("		 <def:NrDomu>" + Properties.Settings.Default.NrDomu + "</def:NrDomu>");
-                                s.WriteLine("		 <def:Miejscowosc>" + Properties.Settings.Default.Miejscowosc + "</def:Miejscowosc>");
-                                s.WriteLine("		 <def:KodPocztowy>" + Properties.Settings.Default.KodPocztowy + "</def:KodPocztowy>");
-                                s.WriteLine("		 <def:Poczta>" + Properties.Settings.Default.Poczta + "</def:Poczta>");
+                                s.WriteLine("		 <def:KodKraju>" + System.Security.SecurityElement.Escape(Properties.Settings.Default.KodKraju) + "</def:KodKraju>");
+                                s.WriteLine("		 <def:Wojewodztwo>" + System.Security.SecurityElement.Escape(Properties.Settings.Default.Wojewodztwo) + "</def:Wojewodztwo>");
+                                s.WriteLine("		 <def:Powiat>" + System.Security.SecurityElement.Escape(Properties.Settings.Default.Powiat) + "</def:Powiat>");
+                                s.WriteLine("		 <def:Gmina>" + System.Security.SecurityElement.Escape(Properties.Settings.Default.Gmina) + "</def:Gmina>");
+                                s.WriteLine("		 <def:Ulica>" + System.Security.SecurityElement.Escape(Properties.Settings.Default.Ulica) + "</def:Ulica>");
+                                s.WriteLine("		 <def:NrDomu>" + System.Security.SecurityElement.Escape(Properties.Settings.Default.NrDomu) + "</def:NrDomu>");
+                                s.WriteLine("		 <def:Miejscowosc>" + System.Security.SecurityElement.Escape(Properties.Settings.Default.Miejscowosc) + "</def:Miejscowosc>");
+                                s.WriteLine("		 <def:KodPocztowy>" + System.Security.SecurityElement.Escape(Properties.Settings.Default.KodPocztowy) + "</def:KodPocztowy>");
+                                s.WriteLine("		 <def:Poczta>" + System.Security.SecurityElement.Escape(Properties.Settings.Default.Poczta) + "</def:Poczta>");
                                 s.WriteLine("		</ns:AdresPodmiotu>");
                                 s.WriteLine("	</ns:Podmiot1>");
                                 s.WriteLine("		<ns:NumerRachunku>" + rachprop[1] + "</ns:NumerRachunku>");
@@ -224,23 +221,22 @@ namespace JPK
                                         }
                                         else
                                         {
-                                            cmd_t.Parameters.Add("ident", fbrec.GetString(fbrec.GetOrdinal("IDENT_FAKT")));
-                                            cmd_t.Parameters.Add("fakt", fbrec.GetInt32(fbrec.GetOrdinal("NR_FAKT")));
-                                            cmd_t.Parameters.Add("rok", fbrec.GetInt32(fbrec.GetOrdinal("ROK_FAKT")));
+                                            cmd_t.Parameters.Add("ident", fbrec.GetValue(fbrec.GetOrdinal("IDENT_FAKT")));
+                                            cmd_t.Parameters.Add("fakt", fbrec.GetValue(fbrec.GetOrdinal("NR_FAKT")));
+                                            cmd_t.Parameters.Add("rok", fbrec.GetValue(fbrec.GetOrdinal("ROK_FAKT")));
                                         }
                                         rec = cmd_t.ExecuteReader();
                                         {
-                                            // Only the first row of the lookup is used. The result
-                                            // of Read is not checked, so a line whose counterparty
-                                            // or invoice is not found makes the following Get
-                                            // calls throw, which ends the whole export.
-                                            rec.Read();
+                                            // Only the first row of the lookup is used. A line whose
+                                            // counterparty or invoice is not found keeps an empty
+                                            // name and gets the placeholder below.
+                                            bool jestNabywca = rec.Read();
                                             string nabywca = string.Empty;
                                             // A NULL czy_nab is treated as 0. Only the value 1
                                             // selects the N_NAZWISKO/N_IMIE name pair; any other
                                             // value falls back to the company or personal name.
                                             short czy_nabywca = -1;
-                                            if (!rec.IsDBNull(rec.GetOrdinal("czy_nab")))
+                                            if (jestNabywca && !rec.IsDBNull(rec.GetOrdinal("czy_nab")))
                                                 czy_nabywca = rec.GetInt16(rec.GetOrdinal("czy_nab"));
                                             else
                                                 czy_nabywca = 0;
@@ -248,7 +244,7 @@ namespace JPK
                                             {
                                                 nabywca = rec.GetString(rec.GetOrdinal("N_NAZWISKO")).Trim() + " " + rec.GetString(rec.GetOrdinal("N_IMIE")).Trim();
                                             }
-                                            else
+                                            else if (jestNabywca)
                                             {
                                                 // A non-empty NAZWA1 means the five company name
                                                 // parts are joined with single spaces. Empty
@@ -315,16 +311,16 @@ namespace JPK
                                             if (fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_MA")) > 0)
                                             {
                                                 s.WriteLine("		 <ns:KwotaOperacji>" + fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_MA")).ToString(ni) + "</ns:KwotaOperacji>");
-                                                // SaldoOperacji repeats the line's own amount rather
-                                                // than a running balance.
-                                                s.WriteLine("		 <ns:SaldoOperacji>" + fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_MA")).ToString(ni) + "</ns:SaldoOperacji>");
-                                                tmpsaldoOperacji = -1 * fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_MA"));
+                                                // SaldoOperacji is the running balance after the
+                                                // line, from the opening balance of 0.
+                                                s.WriteLine("		 <ns:SaldoOperacji>" + (tmpsaldoOperacji - fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_MA"))).ToString(ni) + "</ns:SaldoOperacji>");
+                                                tmpsaldoOperacji -= fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_MA"));
                                             }
                                             if (fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_WN")) > 0)
                                             {
                                                 s.WriteLine("		 <ns:KwotaOperacji>" + fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_WN")).ToString(ni) + "</ns:KwotaOperacji>");
-                                                s.WriteLine("		 <ns:SaldoOperacji>" + fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_WN")).ToString(ni) + "</ns:SaldoOperacji>");
-                                                tmpsaldoOperacji = fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_WN"));
+                                                s.WriteLine("		 <ns:SaldoOperacji>" + (tmpsaldoOperacji + fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_WN"))).ToString(ni) + "</ns:SaldoOperacji>");
+                                                tmpsaldoOperacji += fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_WN"));
                                             }
                                             tmpkwotaOperacjiMA = fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_MA"));
                                             tmpkwotaOperacjiWN = fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_WN"));
@@ -390,9 +386,7 @@ namespace JPK
                                 while (fbr.Read())
                                 {
                                     // The file naming is the same as for a single account.
-                                    // Accounts that share a document type and report date can
-                                    // therefore collide within the same second.
-                                    plik = string.Format("JPK_WB_{0}_{1}_{2}.xml", fbr.GetString(fbr.GetOrdinal("TYP_DOW")), fbr.GetDateTime(fbr.GetOrdinal("DATA_DOW")).ToString("yyyyMMdd"), DateTime.Now.ToString("yyyyMMdd_HHmmss"));
+                                    plik = string.Format("JPK_WB_{0}_{1}_{2}_{3}_{4}.xml", fbr.GetString(fbr.GetOrdinal("TYP_DOW")), fbr.GetDateTime(fbr.GetOrdinal("DATA_DOW")).ToString("yyyyMMdd"), fbr.GetString(fbr.GetOrdinal("KOD_DOW")).Trim(), fbr.GetInt32(fbr.GetOrdinal("NR_DOW")), DateTime.Now.ToString("yyyyMMdd_HHmmss"));
                                     using (StreamWriter s = new StreamWriter(plikexport + "\\" + plik, false, Encoding.UTF8))
                                     {
                                         s.WriteLine("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
@@ -411,19 +405,19 @@ namespace JPK
                                         s.WriteLine("	<ns:Podmiot1>");
                                         s.WriteLine("		<ns:IdentyfikatorPodmiotu>");
                                         s.WriteLine("		 <def:NIP>" + Properties.Settings.Default.NIP + "</def:NIP>");
-                                        s.WriteLine("		 <def:PelnaNazwa>" + Properties.Settings.Default.NazwaPelna + "</def:PelnaNazwa>");
+                                        s.WriteLine("		 <def:PelnaNazwa>" + System.Security.SecurityElement.Escape(Properties.Settings.Default.NazwaPelna) + "</def:PelnaNazwa>");
                                         s.WriteLine("		 <def:REGON>" + Properties.Settings.Default.REGON + "</def:REGON>");
                                         s.WriteLine("		</ns:IdentyfikatorPodmiotu>");
                                         s.WriteLine("		<ns:AdresPodmiotu>");
-                                        s.WriteLine("		 <def:KodKraju>" + Properties.Settings.Default.KodKraju + "</def:KodKraju>");
-                                        s.WriteLine("		 <def:Wojewodztwo>" + Properties.Settings.Default.Wojewodztwo + "</def:Wojewodztwo>");
-                                        s.WriteLine("		 <def:Powiat>" + Properties.Settings.Default.Powiat + "</def:Powiat>");
-                                        s.WriteLine("		 <def:Gmina>" + Properties.Settings.Default.Gmina + "</def:Gmina>");
-                                        s.WriteLine("		 <def:Ulica>" + Properties.Settings.Default.Ulica + "</def:Ulica>");
-                                        s.WriteLine("		 <def:NrDomu>" + Properties.Settings.Default.NrDomu + "</def:NrDomu>");
-                                        s.WriteLine("		 <def:Miejscowosc>" + Properties.Settings.Default.Miejscowosc + "</def:Miejscowosc>");
-                                        s.WriteLine("		 <def:KodPocztowy>" + Properties.Settings.Default.KodPocztowy + "</def:KodPocztowy>");
-                                        s.WriteLine("		 <def:Poczta>" + Properties.Settings.Default.Poczta + "</def:Poczta>");
+                                        s.WriteLine("		 <def:KodKraju>" + System.Security.SecurityElement.Escape(Properties.Settings.Default.KodKraju) + "</def:KodKraju>");
+                                        s.WriteLine("		 <def:Wojewodztwo>" + System.Security.SecurityElement.Escape(Properties.Settings.Default.Wojewodztwo) + "</def:Wojewodztwo>");
+                                        s.WriteLine("		 <def:Powiat>" + System.Security.SecurityElement.Escape(Properties.Settings.Default.Powiat) + "</def:Powiat>");
+                                        s.WriteLine("		 <def:Gmina>" + System.Security.SecurityElement.Escape(Properties.Settings.Default.Gmina) + "</def:Gmina>");
+                                        s.WriteLine("		 <def:Ulica>" + System.Security.SecurityElement.Escape(Properties.Settings.Default.Ulica) + "</def:Ulica>");
+                                        s.WriteLine("		 <def:NrDomu>" + System.Security.SecurityElement.Escape(Properties.Settings.Default.NrDomu) + "</def:NrDomu>");
+                                        s.WriteLine("		 <def:Miejscowosc>" + System.Security.SecurityElement.Escape(Properties.Settings.Default.Miejscowosc) + "</def:Miejscowosc>");
+                                        s.WriteLine("		 <def:KodPocztowy>" + System.Security.SecurityElement.Escape(Properties.Settings.Default.KodPocztowy) + "</def:KodPocztowy>");
+                                        s.WriteLine("		 <def:Poczta>" + System.Security.SecurityElement.Escape(Properties.Settings.Default.Poczta) + "</def:Poczta>");
                                         s.WriteLine("		</ns:AdresPodmiotu>");
                                         s.WriteLine("	</ns:Podmiot1>");
                                         s.WriteLine("		<ns:NumerRachunku>" + rachprop[1] + "</ns:NumerRachunku>");
@@ -483,16 +477,16 @@ namespace JPK
                                                 }
                                                 else
                                                 {
-                                                    cmd_t.Parameters.Add("ident", fbrec.GetString(fbrec.GetOrdinal("IDENT_FAKT")));
-                                                    cmd_t.Parameters.Add("fakt", fbrec.GetInt32(fbrec.GetOrdinal("NR_FAKT")));
-                                                    cmd_t.Parameters.Add("rok", fbrec.GetInt32(fbrec.GetOrdinal("ROK_FAKT")));
+                                                    cmd_t.Parameters.Add("ident", fbrec.GetValue(fbrec.GetOrdinal("IDENT_FAKT")));
+                                                    cmd_t.Parameters.Add("fakt", fbrec.GetValue(fbrec.GetOrdinal("NR_FAKT")));
+                                                    cmd_t.Parameters.Add("rok", fbrec.GetValue(fbrec.GetOrdinal("ROK_FAKT")));
                                                 }
                                                 rec = cmd_t.ExecuteReader();
                                                 {
-                                                    rec.Read();
+                                                    bool jestNabywca = rec.Read();
                                                     string nabywca = string.Empty;
                                                     short czy_nabywca = -1;
-                                                    if (!rec.IsDBNull(rec.GetOrdinal("czy_nab")))
+                                                    if (jestNabywca && !rec.IsDBNull(rec.GetOrdinal("czy_nab")))
                                                         czy_nabywca = rec.GetInt16(rec.GetOrdinal("czy_nab"));
                                                     else
                                                         czy_nabywca = 0;
@@ -500,7 +494,7 @@ namespace JPK
                                                     {
                                                         nabywca = rec.GetString(rec.GetOrdinal("N_NAZWISKO")).Trim() + " " + rec.GetString(rec.GetOrdinal("N_IMIE")).Trim();
                                                     }
-                                                    else
+                                                    else if (jestNabywca)
                                                     {
                                                         if (!rec.IsDBNull(rec.GetOrdinal("NAZWA1")) && rec.GetString(rec.GetOrdinal("NAZWA1")).Trim().Length > 0)
                                                             nabywca = rec.GetString(rec.GetOrdinal("NAZWA1")).Trim()
@@ -534,14 +528,14 @@ namespace JPK
                                                     if (fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_MA")) > 0)
                                                     {
                                                         s.WriteLine("		 <ns:KwotaOperacji>" + fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_MA")).ToString(ni) + "</ns:KwotaOperacji>");
-                                                        s.WriteLine("		 <ns:SaldoOperacji>" + fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_MA")).ToString(ni) + "</ns:SaldoOperacji>");
-                                                        tmpsaldoOperacji = -1 * fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_MA"));
+                                                        s.WriteLine("		 <ns:SaldoOperacji>" + (tmpsaldoOperacji - fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_MA"))).ToString(ni) + "</ns:SaldoOperacji>");
+                                                        tmpsaldoOperacji -= fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_MA"));
                                                     }
                                                     if (fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_WN")) > 0)
                                                     {
                                                         s.WriteLine("		 <ns:KwotaOperacji>" + fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_WN")).ToString(ni) + "</ns:KwotaOperacji>");
-                                                        s.WriteLine("		 <ns:SaldoOperacji>" + fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_WN")).ToString(ni) + "</ns:SaldoOperacji>");
-                                                        tmpsaldoOperacji = fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_WN"));
+                                                        s.WriteLine("		 <ns:SaldoOperacji>" + (tmpsaldoOperacji + fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_WN"))).ToString(ni) + "</ns:SaldoOperacji>");
+                                                        tmpsaldoOperacji += fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_WN"));
                                                     }
                                                     tmpkwotaOperacjiMA = fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_MA"));
                                                     tmpkwotaOperacjiWN = fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_WN"));
@@ -564,10 +558,6 @@ namespace JPK
                             }
                         }
                     }
-                    // This runs after both branches. When no report was found, plik still holds
-                    // "plik.xml", so that default name is returned even though no file was
-                    // written.
-                    resultFileName = plik;
                     GC.Collect();
                     // The message is shown whenever no exception occurred, including when the date
                     // range held no reports.

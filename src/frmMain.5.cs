@@ -16,7 +16,7 @@ namespace JPK
     {
         /// <summary>
         /// Writes the JPK_VAT sales register for invoices whose issue date falls between the two
-        /// dates, both days included. It returns the generated file name, or an empty string if the
+        /// dates, both days included. It returns the path picked in the dialog, or an empty string if the
         /// user cancels the dialog or any step throws.
         /// </summary>
         public string eksportVAT(DateTime _oddata, DateTime _dodata )
@@ -79,8 +79,8 @@ namespace JPK
                     outputFile.WriteLine("\t\t<ns:DataWytworzeniaJPK>" + DateTime.Now.ToString("o") + "</ns:DataWytworzeniaJPK>");
                     outputFile.WriteLine("\t\t<ns:DataOd>" + _oddata.ToString("yyyy-MM-dd") + "</ns:DataOd>");
                     outputFile.WriteLine("\t\t<ns:DataDo>" + _dodata.ToString("yyyy-MM-dd") + "</ns:DataDo>");
-                    // Settings values are written unescaped, so they must not contain XML special
-                    // characters.
+                    // These codes are written unescaped, so they must not contain XML special
+                    // characters; the company name and address below are escaped.
                     outputFile.WriteLine("\t\t<ns:DomyslnyKodWaluty>" + Settings.Default.KodWaluty + "</ns:DomyslnyKodWaluty>");
                     outputFile.WriteLine("\t\t<ns:KodUrzedu>" + Settings.Default.KodUrzedu + "</ns:KodUrzedu>");
                     outputFile.WriteLine("\t</ns:Naglowek>");
@@ -89,19 +89,19 @@ namespace JPK
                     outputFile.WriteLine("\t<ns:Podmiot1>");
                     outputFile.WriteLine("\t\t<ns:IdentyfikatorPodmiotu>");
                     outputFile.WriteLine("\t\t <def:NIP>" + Settings.Default.NIP + "</def:NIP>");
-                    outputFile.WriteLine("\t\t <def:PelnaNazwa>" + Settings.Default.NazwaPelna + "</def:PelnaNazwa>");
+                    outputFile.WriteLine("\t\t <def:PelnaNazwa>" + System.Security.SecurityElement.Escape(Settings.Default.NazwaPelna) + "</def:PelnaNazwa>");
                     outputFile.WriteLine("\t\t <def:REGON>" + Settings.Default.REGON + "</def:REGON>");
                     outputFile.WriteLine("\t\t</ns:IdentyfikatorPodmiotu>");
                     outputFile.WriteLine("\t\t<ns:AdresPodmiotu>");
-                    outputFile.WriteLine("\t\t <def:KodKraju>" + Settings.Default.KodKraju + "</def:KodKraju>");
-                    outputFile.WriteLine("\t\t <def:Wojewodztwo>" + Settings.Default.Wojewodztwo + "</def:Wojewodztwo>");
-                    outputFile.WriteLine("\t\t <def:Powiat>" + Settings.Default.Powiat + "</def:Powiat>");
-                    outputFile.WriteLine("\t\t <def:Gmina>" + Settings.Default.Gmina + "</def:Gmina>");
-                    outputFile.WriteLine("\t\t <def:Ulica>" + Settings.Default.Ulica + "</def:Ulica>");
-                    outputFile.WriteLine("\t\t <def:NrDomu>" + Settings.Default.NrDomu + "</def:NrDomu>");
-                    outputFile.WriteLine("\t\t <def:Miejscowosc>" + Settings.Default.Miejscowosc + "</def:Miejscowosc>");
-                    outputFile.WriteLine("\t\t <def:KodPocztowy>" + Settings.Default.KodPocztowy + "</def:KodPocztowy>");
-                    outputFile.WriteLine("\t\t <def:Poczta>" + Settings.Default.Poczta + "</def:Poczta>");
+                    outputFile.WriteLine("\t\t <def:KodKraju>" + System.Security.SecurityElement.Escape(Settings.Default.KodKraju) + "</def:KodKraju>");
+                    outputFile.WriteLine("\t\t <def:Wojewodztwo>" + System.Security.SecurityElement.Escape(Settings.Default.Wojewodztwo) + "</def:Wojewodztwo>");
+                    outputFile.WriteLine("\t\t <def:Powiat>" + System.Security.SecurityElement.Escape(Settings.Default.Powiat) + "</def:Powiat>");
+                    outputFile.WriteLine("\t\t <def:Gmina>" + System.Security.SecurityElement.Escape(Settings.Default.Gmina) + "</def:Gmina>");
+                    outputFile.WriteLine("\t\t <def:Ulica>" + System.Security.SecurityElement.Escape(Settings.Default.Ulica) + "</def:Ulica>");
+                    outputFile.WriteLine("\t\t <def:NrDomu>" + System.Security.SecurityElement.Escape(Settings.Default.NrDomu) + "</def:NrDomu>");
+                    outputFile.WriteLine("\t\t <def:Miejscowosc>" + System.Security.SecurityElement.Escape(Settings.Default.Miejscowosc) + "</def:Miejscowosc>");
+                    outputFile.WriteLine("\t\t <def:KodPocztowy>" + System.Security.SecurityElement.Escape(Settings.Default.KodPocztowy) + "</def:KodPocztowy>");
+                    outputFile.WriteLine("\t\t <def:Poczta>" + System.Security.SecurityElement.Escape(Settings.Default.Poczta) + "</def:Poczta>");
                     outputFile.WriteLine("\t\t</ns:AdresPodmiotu>");
                     outputFile.WriteLine("\t</ns:Podmiot1>");
 
@@ -222,7 +222,9 @@ namespace JPK
                         // Opened once per register row and closed at the end of the loop body,
                         // before the next row's query runs.
                         odbiorca_reader = cmdholder.ExecuteReader();
-                        odbiorca_reader.Read();
+                        // With no buyer row, the name and address stay empty and get the
+                        // placeholders below.
+                        bool jestOdbiorca = odbiorca_reader.Read();
 
                         // Dane faktury
                         DateTime data_w = reader.GetDateTime(reader.GetOrdinal("data_w"));
@@ -243,7 +245,7 @@ namespace JPK
                         // Dane odbiorcy
                         Int16 czy_nab = -1;
                         // A NULL flag is treated as 0, so the invoice's own buyer fields are used.
-                        if (!odbiorca_reader.IsDBNull(odbiorca_reader.GetOrdinal("czy_nab")))
+                        if (jestOdbiorca && !odbiorca_reader.IsDBNull(odbiorca_reader.GetOrdinal("czy_nab")))
                             czy_nab = odbiorca_reader.GetInt16(odbiorca_reader.GetOrdinal("czy_nab"));
                         else
                             czy_nab = 0;
@@ -271,7 +273,7 @@ namespace JPK
                                   odbiorca_reader.GetString(odbiorca_reader.GetOrdinal("N_ULICA")).Trim() + " " + odbiorca_reader.GetString(odbiorca_reader.GetOrdinal("N_ULICA_NR")).Trim();
                             }
                         }
-                        else
+                        else if (jestOdbiorca)
                         {
                             // Dane odbiorcy
                             if (czyterazwda && !odbiorca_reader.IsDBNull(odbiorca_reader.GetOrdinal("NAZWA1")) && odbiorca_reader.GetString(odbiorca_reader.GetOrdinal("NAZWA1")).Trim().Length > 0)
@@ -422,22 +424,22 @@ namespace JPK
                     FbDataReader sumreader = sumcmd.ExecuteReader();
                     sumreader.Read();
 
-                    // Column 1 is wartosc_vat, the total output VAT for the period.
-                    outputFile.WriteLine("\t\t <ns:PodatekNalezny>" + sumreader.GetDecimal(1).ToString(provider) + "</ns:PodatekNalezny>");
+                    // Column 1 is wartosc_vat, the total output VAT for the period; NULL when the
+                    // period has no invoices, written as 0.
+                    outputFile.WriteLine("\t\t <ns:PodatekNalezny>" + (sumreader.IsDBNull(1) ? 0 : sumreader.GetDecimal(1)).ToString(provider) + "</ns:PodatekNalezny>");
                     sumreader.Close();
                     outputFile.WriteLine("\t\t</ns:SprzedazCtrl>");
 
                     outputFile.WriteLine("</ns:JPK>");
                 }
-                // This is the name generated at the start, not saveVATDlg.FileName. If the user
-                // typed another name in the dialog, the caller and the message below still get the
-                // generated one.
-                Wynik = nazwapliku;
+                // The file chosen in the dialog, the one written, goes to the caller and to the
+                // message below.
+                Wynik = saveVATDlg.FileName;
                 
 
                 GC.Collect();
 
-                System.Windows.Forms.MessageBox.Show(string.Format("Zapisano plik - {0}", nazwapliku), "Informacja");
+                System.Windows.Forms.MessageBox.Show(string.Format("Zapisano plik - {0}", Wynik), "Informacja");
 
                 }
                 finally

@@ -17,7 +17,7 @@ namespace JPK
         #region OBSŁUGA VAT *** 05-06-2017 ***
         /// <summary>
         /// Writes the sales part of a JPK_VAT (2) file for invoices issued between the two dates,
-        /// inclusive. Returns the generated file name, or an empty string when the save dialog is
+        /// inclusive. Returns the path picked in the dialog, or an empty string when the save dialog is
         /// cancelled. Any database or I/O exception propagates to the caller, but the finally block
         /// still restores the UI.
         /// </summary>
@@ -86,20 +86,20 @@ namespace JPK
                     sr.WriteLine("\t<ns:Podmiot1>");
                     sr.WriteLine("\t\t<ns:IdentyfikatorPodmiotu>");
                     sr.WriteLine("\t\t <def:NIP>" + Properties.Settings.Default.NIP + "</def:NIP>"); //  NIP w <def:IdentyfikatorPodmiotu> 
-                    sr.WriteLine("\t\t <def:PelnaNazwa>" + Properties.Settings.Default.NazwaPelna + "</def:PelnaNazwa>"); //  PelnaNazwa w <def:IdentyfikatorPodmiotu> 
+                    sr.WriteLine("\t\t <def:PelnaNazwa>" + SecurityElement.Escape(Properties.Settings.Default.NazwaPelna) + "</def:PelnaNazwa>"); //  PelnaNazwa w <def:IdentyfikatorPodmiotu> 
                     sr.WriteLine("\t\t <def:REGON>" + Properties.Settings.Default.REGON + "</def:REGON>"); //    REGON w <def:IdentyfikatorPodmiotu> 
                     sr.WriteLine("\t\t</ns:IdentyfikatorPodmiotu>");
                     sr.WriteLine("\t\t<ns:AdresPodmiotu>");
-                    sr.WriteLine("\t\t <ns:KodKraju>" + Properties.Settings.Default.KodKraju + "</ns:KodKraju>"); //  KodKraju
-                    sr.WriteLine("\t\t <ns:Wojewodztwo>" + Properties.Settings.Default.Wojewodztwo + "</ns:Wojewodztwo>"); //  Wojewodztwo
-                    sr.WriteLine("\t\t <ns:Powiat>" + Properties.Settings.Default.Powiat + "</ns:Powiat>"); //  Powiat
-                    sr.WriteLine("\t\t <ns:Gmina>" + Properties.Settings.Default.Gmina + "</ns:Gmina>"); //  Gmina
+                    sr.WriteLine("\t\t <ns:KodKraju>" + SecurityElement.Escape(Properties.Settings.Default.KodKraju) + "</ns:KodKraju>"); //  KodKraju
+                    sr.WriteLine("\t\t <ns:Wojewodztwo>" + SecurityElement.Escape(Properties.Settings.Default.Wojewodztwo) + "</ns:Wojewodztwo>"); //  Wojewodztwo
+                    sr.WriteLine("\t\t <ns:Powiat>" + SecurityElement.Escape(Properties.Settings.Default.Powiat) + "</ns:Powiat>"); //  Powiat
+                    sr.WriteLine("\t\t <ns:Gmina>" + SecurityElement.Escape(Properties.Settings.Default.Gmina) + "</ns:Gmina>"); //  Gmina
 
-                    sr.WriteLine("\t\t <ns:Ulica>" + Properties.Settings.Default.Ulica + "</ns:Ulica>"); //  Ulica
-                    sr.WriteLine("\t\t <ns:NrDomu>" + Properties.Settings.Default.NrDomu + "</ns:NrDomu>"); //  NrDomu
-                    sr.WriteLine("\t\t <ns:Miejscowosc>" + Properties.Settings.Default.Miejscowosc + "</ns:Miejscowosc>"); //  Miejscowosc
-                    sr.WriteLine("\t\t <ns:KodPocztowy>" + Properties.Settings.Default.KodPocztowy + "</ns:KodPocztowy>"); //  KodPocztowy
-                    sr.WriteLine("\t\t <ns:Poczta>" + Properties.Settings.Default.Poczta + "</ns:Poczta>"); //  Poczta
+                    sr.WriteLine("\t\t <ns:Ulica>" + SecurityElement.Escape(Properties.Settings.Default.Ulica) + "</ns:Ulica>"); //  Ulica
+                    sr.WriteLine("\t\t <ns:NrDomu>" + SecurityElement.Escape(Properties.Settings.Default.NrDomu) + "</ns:NrDomu>"); //  NrDomu
+                    sr.WriteLine("\t\t <ns:Miejscowosc>" + SecurityElement.Escape(Properties.Settings.Default.Miejscowosc) + "</ns:Miejscowosc>"); //  Miejscowosc
+                    sr.WriteLine("\t\t <ns:KodPocztowy>" + SecurityElement.Escape(Properties.Settings.Default.KodPocztowy) + "</ns:KodPocztowy>"); //  KodPocztowy
+                    sr.WriteLine("\t\t <ns:Poczta>" + SecurityElement.Escape(Properties.Settings.Default.Poczta) + "</ns:Poczta>"); //  Poczta
                     sr.WriteLine("\t\t</ns:AdresPodmiotu>");
                     sr.WriteLine("\t</ns:Podmiot1>");
 
@@ -206,8 +206,9 @@ namespace JPK
                             cmdOdb.Parameters.Add("rok", reader.GetInt32(reader.GetOrdinal("ROK_FAKT")));
                         }
                         FbDataReader readerOdb = cmdOdb.ExecuteReader();
-                        // Only the first buyer row is used.
-                        readerOdb.Read();
+                        // Only the first buyer row is used. With none, the name, address and NIP
+                        // stay empty and get the placeholders below.
+                        bool jestOdbiorca = readerOdb.Read();
 
 
 
@@ -231,7 +232,7 @@ namespace JPK
                         // A null czy_nab counts as 0. Only the value 1 switches name and address
                         // to the N_ columns; every other value uses the regular buyer columns.
                         short czy_nab = -1;
-                        if (!readerOdb.IsDBNull(readerOdb.GetOrdinal("czy_nab")))
+                        if (jestOdbiorca && !readerOdb.IsDBNull(readerOdb.GetOrdinal("czy_nab")))
                             czy_nab = readerOdb.GetInt16(readerOdb.GetOrdinal("czy_nab"));
                         else
                             czy_nab = 0;
@@ -262,7 +263,7 @@ namespace JPK
                                    readerOdb.GetString(readerOdb.GetOrdinal("N_ULICA_NR")).Trim();
                             }
                         }
-                        else
+                        else if (jestOdbiorca)
                         {
                             if (zbyt2da)
                             {
@@ -312,7 +313,7 @@ namespace JPK
                         // null or blank, NrKontrahenta becomes "BRAK" and the buyer code is
                         // logged.
                         string nip = string.Empty;
-                        if (!readerOdb.IsDBNull(readerOdb.GetOrdinal("nip")) && readerOdb.GetString(readerOdb.GetOrdinal("nip")).Trim().Length > 0)
+                        if (jestOdbiorca && !readerOdb.IsDBNull(readerOdb.GetOrdinal("nip")) && readerOdb.GetString(readerOdb.GetOrdinal("nip")).Trim().Length > 0)
                         {
                             nip = readerOdb.GetString(readerOdb.GetOrdinal("nip")).Trim();
                             if (nip != "BRAK")
@@ -436,7 +437,8 @@ namespace JPK
 
                     // The control tax total comes from a separate query with the same tables,
                     // filter and date parameters as the row query. It therefore covers the same
-                    // invoice lines. Ordinal 1 is wartosc_vat.
+                    // invoice lines. Ordinal 1 is wartosc_vat; with no invoices it is NULL and
+                    // written as 0.
                     FbCommand cmdCtrVAT = conn.CreateCommand();
                     cmdCtrVAT.Transaction = transaction;
                     if (zbyt2da)
@@ -472,19 +474,18 @@ namespace JPK
                     cmdCtrVAT.Parameters.Add("data_w2", _dodata.Date);
                     FbDataReader redCtrVAT = cmdCtrVAT.ExecuteReader();
                     redCtrVAT.Read();
-                    sr.WriteLine("\t\t <ns:PodatekNalezny>" + redCtrVAT.GetDecimal(1).ToString(provider) + "</ns:PodatekNalezny>");
+                    sr.WriteLine("\t\t <ns:PodatekNalezny>" + (redCtrVAT.IsDBNull(1) ? 0 : redCtrVAT.GetDecimal(1)).ToString(provider) + "</ns:PodatekNalezny>");
                     redCtrVAT.Close();
                     sr.WriteLine("\t\t</ns:SprzedazCtrl>");
 
 
                     sr.WriteLine("</ns:JPK>");
                 }
-                // The returned value is the generated default name, not the path chosen in the
-                // dialog.
-                outputfile = plik;
+                // The returned value is the path chosen in the dialog, the file written.
+                outputfile = saveVATDlg.FileName;
                 GC.Collect();
 
-                System.Windows.Forms.MessageBox.Show(string.Format("Zapisano plik - {0}", plik), "Informacja");
+                System.Windows.Forms.MessageBox.Show(string.Format("Zapisano plik - {0}", outputfile), "Informacja");
             }
             finally
             {

@@ -43,13 +43,13 @@ namespace JPK
                     provider.NumberDecimalSeparator = ".";
 
                     // When set, every per-rate sum is rounded to whole units before it is written
-                    // and before the totals are added. Math.Round uses banker's rounding here, so
-                    // 10.5 becomes 10 and 11.5 becomes 12.
+                    // and before the totals are added. Halves are rounded away from zero, so
+                    // 10.5 becomes 11 and 11.5 becomes 12.
                     bool vat7round = Properties.Settings.Default.VAT7Rount;
                     string fbCS = getDBCSconnection();
                     // The time-stamped default name, e.g. VAT7_20240301_142530.xml, keeps repeated
-                    // exports from overwriting each other. The method returns this suggested name,
-                    // not the path the user finally picks in the dialog.
+                    // exports from overwriting each other. The method returns the path the user
+                    // finally picks in the dialog.
                     string filename = string.Format("VAT7_{0}.xml", DateTime.Now.ToString("yyyyMMdd_HHmmss"));
 
                     string filedir = Properties.Settings.Default.OutputDir;
@@ -95,22 +95,22 @@ namespace JPK
                             sw.WriteLine("\t<Podmiot1 rola=\"Podatnik\">");
                             sw.WriteLine("\t\t<OsobaNiefizyczna>");
                             // Company data is copied from the settings as it is stored there. The
-                            // text is written into the XML as-is.
+                            // name and address are escaped for the XML.
                             sw.WriteLine("\t\t\t<NIP>" + Properties.Settings.Default.NIP + "</NIP>");
-                            sw.WriteLine("\t\t\t<PelnaNazwa>" + Properties.Settings.Default.NazwaPelna + "</PelnaNazwa>");
+                            sw.WriteLine("\t\t\t<PelnaNazwa>" + System.Security.SecurityElement.Escape(Properties.Settings.Default.NazwaPelna) + "</PelnaNazwa>");
                             sw.WriteLine("\t\t\t<REGON>" + Properties.Settings.Default.REGON + "</REGON>");
                             sw.WriteLine("\t\t</OsobaNiefizyczna>");
 
                             sw.WriteLine("\t\t<AdresZamieszkaniaSiedziby rodzaj=\"RAD\">");
-                            sw.WriteLine("\t\t\t<KodKraju>" + Properties.Settings.Default.KodKraju + "</KodKraju>");
-                            sw.WriteLine("\t\t\t<Wojewodztwo>" + Properties.Settings.Default.Wojewodztwo + "</Wojewodztwo>");
-                            sw.WriteLine("\t\t\t<Powiat>" + Properties.Settings.Default.Powiat + "</Powiat>");
-                            sw.WriteLine("\t\t\t<Gmina>" + Properties.Settings.Default.Gmina + "</Gmina>");
-                            sw.WriteLine("\t\t\t<Ulica>" + Properties.Settings.Default.Ulica + "</Ulica>");
-                            sw.WriteLine("\t\t\t<NrDomu>" + Properties.Settings.Default.NrDomu + "</NrDomu>");
-                            sw.WriteLine("\t\t\t<Miejscowosc>" + Properties.Settings.Default.Miejscowosc + "</Miejscowosc>");
-                            sw.WriteLine("\t\t\t<KodPocztowy>" + Properties.Settings.Default.KodPocztowy + "</KodPocztowy>");
-                            sw.WriteLine("\t\t\t<Poczta>" + Properties.Settings.Default.Poczta + "</Poczta>");
+                            sw.WriteLine("\t\t\t<KodKraju>" + System.Security.SecurityElement.Escape(Properties.Settings.Default.KodKraju) + "</KodKraju>");
+                            sw.WriteLine("\t\t\t<Wojewodztwo>" + System.Security.SecurityElement.Escape(Properties.Settings.Default.Wojewodztwo) + "</Wojewodztwo>");
+                            sw.WriteLine("\t\t\t<Powiat>" + System.Security.SecurityElement.Escape(Properties.Settings.Default.Powiat) + "</Powiat>");
+                            sw.WriteLine("\t\t\t<Gmina>" + System.Security.SecurityElement.Escape(Properties.Settings.Default.Gmina) + "</Gmina>");
+                            sw.WriteLine("\t\t\t<Ulica>" + System.Security.SecurityElement.Escape(Properties.Settings.Default.Ulica) + "</Ulica>");
+                            sw.WriteLine("\t\t\t<NrDomu>" + System.Security.SecurityElement.Escape(Properties.Settings.Default.NrDomu) + "</NrDomu>");
+                            sw.WriteLine("\t\t\t<Miejscowosc>" + System.Security.SecurityElement.Escape(Properties.Settings.Default.Miejscowosc) + "</Miejscowosc>");
+                            sw.WriteLine("\t\t\t<KodPocztowy>" + System.Security.SecurityElement.Escape(Properties.Settings.Default.KodPocztowy) + "</KodPocztowy>");
+                            sw.WriteLine("\t\t\t<Poczta>" + System.Security.SecurityElement.Escape(Properties.Settings.Default.Poczta) + "</Poczta>");
                             sw.WriteLine("\t\t</AdresZamieszkaniaSiedziby>");
                             sw.WriteLine("\t</Podmiot1>");
 
@@ -194,29 +194,28 @@ namespace JPK
 
                             logger.Info("Sprawdzenie sum kwot nett ze stawka vat: zw.");
                             // Rows are grouped by vat_op and vat. If one label has several vat
-                            // values there are several rows: each non-zero row writes its own
-                            // element, and the variable keeps only the last row's sum.
+                            // values there are several rows, and their sums are added up before
+                            // the element is written.
                             FbDataReader reader5 = sqlCommand.ExecuteReader();
                             while (reader5.Read())
                             {
-                                // A NULL or zero sum writes no element at all, so a rate with no
-                                // sales is left out of the file instead of being written as 0.
+                                // A NULL or zero sum adds nothing, and a rate whose total is 0 is
+                                // left out of the file instead of being written as 0.
                                 if (!reader5.IsDBNull(reader5.GetOrdinal("wartosc")) &&
                                     reader5.GetDecimal(reader5.GetOrdinal("wartosc")) != 0)
                                 {
-                                    val_p10_wartosc = vat7round
-                                                          ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC")), 0)
+                                    val_p10_wartosc += vat7round
+                                                          ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC")), 0, MidpointRounding.AwayFromZero)
                                                           : reader5.GetDecimal(reader5.GetOrdinal("WARTOSC"));
-                                    sw.WriteLine("\t\t<P_10>" + val_p10_wartosc.ToString(provider) + "</P_10>");
                                 }
-                                else
-                                    val_p10_wartosc = 0;
 
                                 logger.Info(string.Format("ZW. suma netto: {0}", val_p10_wartosc));
                             }
                             // Each reader must be closed before the command runs again, because
                             // the connection allows only one open reader per command here.
                             reader5.Close();
+                            if (val_p10_wartosc != 0)
+                                sw.WriteLine("\t\t<P_10>" + val_p10_wartosc.ToString(provider) + "</P_10>");
 
                             // Parameters are cleared and added again for every rate. Calling Add
                             // without Clear would add duplicate names to the collection.
@@ -232,17 +231,16 @@ namespace JPK
                                 if (!reader5.IsDBNull(reader5.GetOrdinal("wartosc")) &&
                                     reader5.GetDecimal(reader5.GetOrdinal("wartosc")) != 0)
                                 {
-                                    val_p13_wartosc = vat7round
-                                                          ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC")), 0)
+                                    val_p13_wartosc += vat7round
+                                                          ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC")), 0, MidpointRounding.AwayFromZero)
                                                           : reader5.GetDecimal(reader5.GetOrdinal("WARTOSC"));
-                                    sw.WriteLine("\t\t<P_13>" + val_p13_wartosc.ToString(provider) + "</P_13>");
                                 }
-                                else
-                                    val_p13_wartosc = 0;
 
                                 logger.Info(string.Format("0% suma netto: {0}", val_p13_wartosc));
                             }
                             reader5.Close();
+                            if (val_p13_wartosc != 0)
+                                sw.WriteLine("\t\t<P_13>" + val_p13_wartosc.ToString(provider) + "</P_13>");
 
                             sqlCommand.Parameters.Clear();
                             sqlCommand.Parameters.Add("data_w1", _oddata.Date);
@@ -256,13 +254,10 @@ namespace JPK
                                 if (!reader5.IsDBNull(reader5.GetOrdinal("wartosc")) &&
                                     reader5.GetDecimal(reader5.GetOrdinal("wartosc")) != 0)
                                 {
-                                    val_p15_wartosc = vat7round
-                                                          ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC")), 0)
+                                    val_p15_wartosc += vat7round
+                                                          ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC")), 0, MidpointRounding.AwayFromZero)
                                                           : reader5.GetDecimal(reader5.GetOrdinal("WARTOSC"));
-                                    sw.WriteLine("\t\t<P_15>" + val_p15_wartosc.ToString(provider) + "</P_15>");
                                 }
-                                else
-                                    val_p15_wartosc = 0;
 
                                 logger.Info(string.Format("5% suma netto: {0}", val_p15_wartosc));
 
@@ -272,17 +267,18 @@ namespace JPK
                                 if (!reader5.IsDBNull(reader5.GetOrdinal("wartosc_vat")) &&
                                     reader5.GetDecimal(reader5.GetOrdinal("wartosc_vat")) != 0)
                                 {
-                                    val_p16_vat = vat7round
-                                                      ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC_VAT")), 0)
+                                    val_p16_vat += vat7round
+                                                      ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC_VAT")), 0, MidpointRounding.AwayFromZero)
                                                       : reader5.GetDecimal(reader5.GetOrdinal("WARTOSC_VAT"));
-                                    sw.WriteLine("\t\t<P_16>" + val_p16_vat.ToString(provider) + "</P_16>");
                                 }
-                                else
-                                    val_p16_vat = 0;
 
                                 logger.Info(string.Format("5% suma vat: {0}", val_p16_vat));
                             }
                             reader5.Close();
+                            if (val_p15_wartosc != 0)
+                                sw.WriteLine("\t\t<P_15>" + val_p15_wartosc.ToString(provider) + "</P_15>");
+                            if (val_p16_vat != 0)
+                                sw.WriteLine("\t\t<P_16>" + val_p16_vat.ToString(provider) + "</P_16>");
 
                             sqlCommand.Parameters.Clear();
                             sqlCommand.Parameters.Add("data_w1", _oddata.Date);
@@ -296,26 +292,21 @@ namespace JPK
                                 if (!reader5.IsDBNull(reader5.GetOrdinal("wartosc")) &&
                                     reader5.GetDecimal(reader5.GetOrdinal("wartosc")) != 0)
                                 {
-                                    // Unlike zw., 0% and 5%, the 7% and 8% sums are not written
-                                    // inside the loop. They are combined after the 8% query.
-                                    val_p17_wartosc = vat7round
-                                                          ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC")), 0)
+                                    // The 7% and 8% sums are combined after the 8% query.
+                                    val_p17_wartosc += vat7round
+                                                          ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC")), 0, MidpointRounding.AwayFromZero)
                                                           : reader5.GetDecimal(reader5.GetOrdinal("WARTOSC"));
                                 }
-                                else
-                                    val_p17_wartosc = 0;
 
                                 logger.Info(string.Format("7% suma netto: {0}", val_p17_wartosc));
 
                                 if (!reader5.IsDBNull(reader5.GetOrdinal("wartosc_vat")) &&
                                     reader5.GetDecimal(reader5.GetOrdinal("wartosc_vat")) != 0)
                                 {
-                                    val_p18_vat = vat7round
-                                                      ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC_VAT")), 0)
+                                    val_p18_vat += vat7round
+                                                      ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC_VAT")), 0, MidpointRounding.AwayFromZero)
                                                       : reader5.GetDecimal(reader5.GetOrdinal("WARTOSC_VAT"));
                                 }
-                                else
-                                    val_p18_vat = 0;
 
                                 logger.Info(string.Format("7% suma vat: {0}", val_p18_vat));
                             }
@@ -333,12 +324,10 @@ namespace JPK
                                 if (!reader5.IsDBNull(reader5.GetOrdinal("wartosc")) &&
                                     reader5.GetDecimal(reader5.GetOrdinal("wartosc")) != 0)
                                 {
-                                    val_p17_wartosc8 = vat7round
-                                                   ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC")), 0)
+                                    val_p17_wartosc8 += vat7round
+                                                   ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC")), 0, MidpointRounding.AwayFromZero)
                                                    : reader5.GetDecimal(reader5.GetOrdinal("WARTOSC"));
                                 }
-                                else
-                                    val_p17_wartosc8 = 0;
 
                                 logger.Info(string.Format("8% suma netto: {0}", val_p17_wartosc8));
 
@@ -346,12 +335,10 @@ namespace JPK
                                 if (!reader5.IsDBNull(reader5.GetOrdinal("wartosc_vat")) &&
                                     reader5.GetDecimal(reader5.GetOrdinal("wartosc_vat")) != 0)
                                 {
-                                    val_p18_vat8 = vat7round
-                                               ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC_VAT")), 0)
+                                    val_p18_vat8 += vat7round
+                                               ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC_VAT")), 0, MidpointRounding.AwayFromZero)
                                                : reader5.GetDecimal(reader5.GetOrdinal("WARTOSC_VAT"));
                                 }
-                                else
-                                    val_p18_vat8 = 0;
 
                                 logger.Info(string.Format("8% suma vat: {0}", val_p18_vat8));
                             }
@@ -378,12 +365,10 @@ namespace JPK
                                 if (!reader5.IsDBNull(reader5.GetOrdinal("wartosc")) &&
                                     reader5.GetDecimal(reader5.GetOrdinal("wartosc")) != 0)
                                 {
-                                    val_p19_wartosc = vat7round
-                                                   ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC")), 0)
+                                    val_p19_wartosc += vat7round
+                                                   ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC")), 0, MidpointRounding.AwayFromZero)
                                                    : reader5.GetDecimal(reader5.GetOrdinal("WARTOSC"));
                                 }
-                                else
-                                    val_p19_wartosc = 0;
 
                                 logger.Info(string.Format("22% suma netto: {0}", val_p19_wartosc));
 
@@ -391,12 +376,10 @@ namespace JPK
                                 if (!reader5.IsDBNull(reader5.GetOrdinal("wartosc_vat")) &&
                                     reader5.GetDecimal(reader5.GetOrdinal("wartosc_vat")) != 0)
                                 {
-                                    val_p20_vat = vat7round
-                                               ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC_VAT")), 0)
+                                    val_p20_vat += vat7round
+                                               ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC_VAT")), 0, MidpointRounding.AwayFromZero)
                                                : reader5.GetDecimal(reader5.GetOrdinal("WARTOSC_VAT"));
                                 }
-                                else
-                                    val_p20_vat = 0;
 
                                 logger.Info(string.Format("22% suma vat: {0}", val_p20_vat));
                             }
@@ -414,24 +397,20 @@ namespace JPK
                                 if (!reader5.IsDBNull(reader5.GetOrdinal("wartosc")) &&
                                     reader5.GetDecimal(reader5.GetOrdinal("wartosc")) != 0)
                                 {
-                                    val_p19_wartosc23 = vat7round
-                                                   ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC")), 0)
+                                    val_p19_wartosc23 += vat7round
+                                                   ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC")), 0, MidpointRounding.AwayFromZero)
                                                    : reader5.GetDecimal(reader5.GetOrdinal("WARTOSC"));
                                 }
-                                else
-                                    val_p19_wartosc23 = 0;
 
                                 logger.Info(string.Format("23% suma netto: {0}", val_p19_wartosc23));
 
                                 if (!reader5.IsDBNull(reader5.GetOrdinal("wartosc_vat")) &&
                                     reader5.GetDecimal(reader5.GetOrdinal("wartosc_vat")) != 0)
                                 {
-                                    val_p20_vat23 = vat7round
-                                               ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC_VAT")), 0)
+                                    val_p20_vat23 += vat7round
+                                               ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC_VAT")), 0, MidpointRounding.AwayFromZero)
                                                : reader5.GetDecimal(reader5.GetOrdinal("WARTOSC_VAT"));
                                 }
-                                else
-                                    val_p20_vat23 = 0;
 
                                 logger.Info(string.Format("23% suma vat: {0}", val_p20_vat23));
                             }
@@ -458,18 +437,17 @@ namespace JPK
                                 if (!reader5.IsDBNull(reader5.GetOrdinal("wartosc")) &&
                                     reader5.GetDecimal(reader5.GetOrdinal("wartosc")) != 0)
                                 {
-                                    val_p31_wartosc = vat7round
-                                                          ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC")), 0)
+                                    val_p31_wartosc += vat7round
+                                                          ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC")), 0, MidpointRounding.AwayFromZero)
                                                           : reader5.GetDecimal(reader5.GetOrdinal("WARTOSC"));
-                                    sw.WriteLine("\t\t<P_31>" + val_p31_wartosc.ToString(provider) + "</P_31>");
                                 }
-                                else
-                                    val_p31_wartosc = 0;
 
                                 logger.Info(string.Format("PRN suma netto: {0}", val_p31_wartosc));
                             }
 
                             reader5.Close();
+                            if (val_p31_wartosc != 0)
+                                sw.WriteLine("\t\t<P_31>" + val_p31_wartosc.ToString(provider) + "</P_31>");
 
                             decimal totalPozAZ, totalPozAV;
                             // P_41 is the net total of every rate, including zw., 0% and oo. It
@@ -496,9 +474,9 @@ namespace JPK
                             sw.WriteLine("</Deklaracja>");
                         }
 
-                        result = filename;
+                        result = saveVATDlg.FileName;
                         GC.Collect();
-                        MessageBox.Show(string.Format("Zapisano plik - {0}", filename), "Informacja");
+                        MessageBox.Show(string.Format("Zapisano plik - {0}", result), "Informacja");
                     }
                 }
                 finally

@@ -33,7 +33,7 @@ namespace JPK.Tests
 
             var seen = Click(f, "button2");
 
-            Assert.StartsWith("Zapisano plik - JPK_FA_", Assert.Single(seen));
+            Assert.Equal("Zapisano plik - " + Files().Single(), Assert.Single(seen));
             var root = Only();
             var fa = Faktura(root, "FV 1/2032");
             Assert.Equal(d.ToString("yyyy-MM-dd"), V(fa, "P_1"));
@@ -82,6 +82,7 @@ namespace JPK.Tests
                 Db.Linia(woda, d, "ZK", nr + 10 + k, "23%", 0.23m, -10m);
                 Db.Insert("KFAKTURA", new { IDENT_FAKT = "ZK", NR_FAKT = nr + 10 + k, ROK_FAKT = 2032, PODSTAWA = podstawa });
             }
+            Db.Faktura(woda, d, "ZK", nr + 13, naglowek: Db.Row(Sumy(-10m, -2.3m), new { K_IDENT_FAKT = "FV", K_NR_FAKT = nr + 1, K_ROK_FAKT = 2032 }));
 
             Click(f, "button2");
 
@@ -92,6 +93,7 @@ namespace JPK.Tests
             zk = Faktura(root, $"ZK/{nr + 12}/2032");
             Assert.Equal(new[] { "KOREKTA", "BRAK DANYCH", $"FV/{nr + 2}/2032", "2032-01-15" },
                 new[] { "RodzajFaktury", "PrzyczynaKorekty", "NrFaKorygowanej", "OkresFaKorygowanej" }.Select(p => V(zk, p)));
+            Assert.Equal("BRAK DANYCH", V(Faktura(root, $"ZK/{nr + 13}/2032"), "PrzyczynaKorekty"));
         }
 
         [Theory, InlineData("0", "6.15"), InlineData("1", "5.0"), InlineData("2", null)]
@@ -122,13 +124,15 @@ namespace JPK.Tests
                 new { NAZWA1 = "Wodex", NAZWA2 = "Sp. z o.o.", NAZWA3 = "", NAZWA4 = "", NAZWA5 = "", POCZTA = "Sopot" },
                 new { CZY_NAB = (short)1, N_NAZWISKO = "Nowak", N_IMIE = "Anna", N_KOD_POCZ = "81-100", N_MIASTO = "Gdynia", N_POCZTA = "", N_UL_PL = "ul.", N_ULICA = "Krótka", N_ULICA_NR = "3" },
                 new { NAZWISKO = "", IMIE = "", KOD_POCZ = "", MIASTO = "", UL_PL = "", ULICA = "", ULICA_NR = "", NIP = "" },
+                null,
             };
-            string kod = null;
+            var kod = new string[buyers.Length];
             for (int i = 0; i < buyers.Length; i++)
             {
-                kod = Db.Faktura(true, d, "FV", nr + i, buyers[i], Sumy(10m, 2.3m));
+                kod[i] = Db.Faktura(true, d, "FV", nr + i, buyers[i], Sumy(10m, 2.3m));
                 Db.Linia(true, d, "FV", nr + i, "23%", 0.23m, 10m);
             }
+            Db.Exec("delete from odbiorcy where kod_odb = @p0", kod[3]);
 
             var seen = Click(f, "button2");
 
@@ -137,9 +141,13 @@ namespace JPK.Tests
             Assert.Equal(new[] { "Wodex Sp. z o.o.", "80-001 Sopot Gdańsk ul. Długa 7", "5250000000" }, Buyer(0));
             Assert.Equal(new[] { "Nowak Anna", "81-100 Gdynia ul. Krótka 3", "5250000000" }, Buyer(1));
             Assert.Equal(new[] { "BRAK NABYWCY", "BRAK ADRESU", null }, Buyer(2));
-            Assert.Equal($"BRAK NABYWCY KOD_ODB: {kod}\nSzczegóły w logu", seen[0]);
-            Assert.Equal($"BRAK ADRESU KOD_ODB: {kod}\nSzczegóły w logu", seen[1]);
-            Assert.StartsWith("Zapisano plik - JPK_FA_", seen[2]);
+            Assert.Equal(new[] { "BRAK NABYWCY", "BRAK ADRESU", null }, Buyer(3));
+            foreach (string k in kod.Skip(2))
+            {
+                Assert.Contains($"BRAK NABYWCY KOD_ODB: {k}\nSzczegóły w logu", seen);
+                Assert.Contains($"BRAK ADRESU KOD_ODB: {k}\nSzczegóły w logu", seen);
+            }
+            Assert.Equal("Zapisano plik - " + Files().Single(), seen.Last());
         }
     }
 }

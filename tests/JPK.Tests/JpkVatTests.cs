@@ -34,7 +34,7 @@ namespace JPK.Tests
 
             var seen = Click(f, "nutVATExecute");
 
-            Assert.StartsWith("Zapisano plik - JPK_VAT_", Assert.Single(seen));
+            Assert.Equal("Zapisano plik - " + Files().Single(), Assert.Single(seen));
             var root = Only();
             Assert.Equal("JPK_VAT (1)", root.Descendants(root.Name.Namespace + "KodFormularza").Single().Attribute("kodSystemowy").Value);
             Assert.Equal(3, All(root, "SprzedazWiersz").Count());
@@ -63,7 +63,7 @@ namespace JPK.Tests
 
             var seen = Click(f, "nutVATExecute");
 
-            Assert.StartsWith("Zapisano plik - JPK_VATv2_", Assert.Single(seen));
+            Assert.Equal("Zapisano plik - " + Files().Single(), Assert.Single(seen));
             var root = Only();
             Assert.Equal("JPK_VAT (2)", root.Descendants(root.Name.Namespace + "KodFormularza").Single().Attribute("kodSystemowy").Value);
             var row = Row(root, $"FV/{month.Month * 100 + 1}/2031", "K_19");
@@ -106,6 +106,24 @@ namespace JPK.Tests
             Assert.Equal("", K(6));
             Assert.Equal("7", All(root, "LiczbaWierszySprzedazy").Single().Value);
             Assert.Equal("34.85", All(root, "PodatekNalezny").Single().Value);
+        }
+
+        [Theory, InlineData(0), InlineData(1)]
+        public void InvoiceWithoutBuyerRow_GetsPlaceholders(int version)
+        {
+            var month = new DateTime(2031, 8 + version, 1);
+            var f = Month(month, version);
+            DateTime d = month.AddDays(2);
+            string kod = Db.Faktura(true, d, "FV", month.Month * 100);
+            Db.Linia(true, d, "FV", month.Month * 100, "23%", 0.23m, 10m);
+            Db.Exec("delete from odbiorcy where kod_odb = @p0", kod);
+
+            var seen = Click(f, "nutVATExecute");
+
+            var row = All(Only(), "SprzedazWiersz").Single();
+            Assert.Equal(new[] { "BRAK NABYWCY", "BRAK ADRESU" }, new[] { V(row, "NazwaNabywcy") ?? V(row, "NazwaKontrahenta"), V(row, "AdresNabywcy") ?? V(row, "AdresKontrahenta") });
+            Assert.Equal(version == 1 ? "BRAK" : null, V(row, "NrKontrahenta"));
+            Assert.Equal(3, seen.Count);
         }
 
         [Fact]

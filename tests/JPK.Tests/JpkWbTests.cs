@@ -38,28 +38,32 @@ namespace JPK.Tests
             DateTime d = month.AddDays(11);
             int nr = month.Month * 100;
             string typ = "B" + month.ToString("yyyyMM");
-            string konto = Rachunek(typ, "PL10105000997603123456789123", d, 150m, 40m);
+            string konto = Rachunek(typ, "PL10105000997603123456789123", d, 155m, 40m);
             string kod = Db.Faktura(woda, d, "FV", nr + 1, naglowek: new { FAKTURA = "FV 7/2033" });
             Db.Faktura(woda, d, "FV", nr + 2);
             Pozycja(typ, d, "1", kod, "Wpłata ", 150m, 0m, new { IDENT_FAKT = "FV", NR_FAKT = nr + 1, ROK_FAKT = 2033 });
             Pozycja(typ, d, "2", kod, "Prowizja ", 0m, 40m, woda ? null : new { IDENT_FAKT = "FV", NR_FAKT = nr + 2, ROK_FAKT = 2033 });
+            Pozycja(typ, d, "3", "X" + nr, "Opłata", 5m, 0m);
             Pozycja(typ, d, "0", kod, "Saldo", 0m, 0m);
             var f = Month(month, konto);
+            Settings["NazwaPelna"] = "Wod & Kan";
 
             var seen = Click(f, "button3");
 
-            Assert.Equal(new[] { "Zapisano" }, seen);
+            Assert.Equal(new[] { $"BRAK NABYWCY KOD_ODB: X{nr}\nSzczegóły w logu", "Zapisano" }, seen);
             Assert.StartsWith($"JPK_WB_{typ}_{d:yyyyMMdd}_", Path.GetFileName(Assert.Single(Files())));
             var root = Only();
             Assert.Equal("PL10105000997603123456789123", V(root, "NumerRachunku"));
-            Assert.Equal("110", All(root, "SaldoKoncowe").Single().Value);
+            Assert.Equal("Wod & Kan", root.Descendants().Single(e => e.Name.LocalName == "PelnaNazwa").Value);
+            Assert.Equal("115", All(root, "SaldoKoncowe").Single().Value);
             var lines = All(root, "WyciagWiersz").ToDictionary(l => V(l, "NumerWiersza"));
-            Assert.Equal(new[] { "1", "2" }, lines.Keys.OrderBy(k => k));
+            Assert.Equal(new[] { "1", "2", "3" }, lines.Keys.OrderBy(k => k));
             Assert.Equal(new[] { d.ToString("yyyy-MM-dd"), "Kowalski Jan", "Wpłata FV 7/2033", "150", "150" },
                 new[] { "DataOperacji", "NazwaPodmiotu", "OpisOperacji", "KwotaOperacji", "SaldoOperacji" }.Select(p => V(lines["1"], p)));
             Assert.Equal(woda ? "Prowizja" : $"Prowizja FV/{nr + 2}/2033", V(lines["2"], "OpisOperacji"));
-            Assert.Equal("40", V(lines["2"], "KwotaOperacji"));
-            Assert.Equal(new[] { "2", "150", "40" },
+            Assert.Equal(new[] { "40", "110" }, new[] { V(lines["2"], "KwotaOperacji"), V(lines["2"], "SaldoOperacji") });
+            Assert.Equal(new[] { "BRAK NABYWCY", "115" }, new[] { V(lines["3"], "NazwaPodmiotu"), V(lines["3"], "SaldoOperacji") });
+            Assert.Equal(new[] { "3", "155", "40" },
                 new[] { "LiczbaWierszy", "SumaObciazen", "SumaUznan" }.Select(p => All(root, p).Single().Value));
         }
 
@@ -72,6 +76,7 @@ namespace JPK.Tests
             string kod = Db.Faktura(true, d, "FV", month.Month * 100);
             string pierwszy = Rachunek("A203303", "PL11111111111111111111111111", d, 10m, 0m);
             Rachunek("C203303", "PL22222222222222222222222222", d.AddDays(1), 0m, 20m);
+            Db.Insert("FK_RAP", new { TYP_DOW = "C203303", KOD_DOW = "WB", NR_DOW = 2, DATA_DOW = d.AddDays(1), SUMA_WN = 0m, SUMA_MA = 0m });
             Pozycja("A203303", d, "1", kod, "Wpłata", 10m, 0m);
             Pozycja("C203303", d.AddDays(1), "1", kod, "Zwrot", 0m, 20m);
 
@@ -82,7 +87,7 @@ namespace JPK.Tests
 
             Click(Month(month, "<Wszystkie>"), "button3");
 
-            Assert.Equal(new[] { "PL11111111111111111111111111", "PL22222222222222222222222222" },
+            Assert.Equal(new[] { "PL11111111111111111111111111", "PL22222222222222222222222222", "PL22222222222222222222222222" },
                 Files().Select(x => V(XDocument.Load(x).Root, "NumerRachunku")).OrderBy(x => x));
         }
     }

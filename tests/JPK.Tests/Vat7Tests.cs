@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Windows.Forms;
 using System.Xml.Linq;
 using Xunit;
 
@@ -25,12 +26,26 @@ namespace JPK.Tests
 
             var seen = Click(f, "cmdVAT7");
 
-            Assert.StartsWith("Zapisano plik - VAT7_", Assert.Single(seen));
+            Assert.Equal("Zapisano plik - " + Files().Single(), Assert.Single(seen));
             var root = Only();
             Assert.Equal("Deklaracja", root.Name.LocalName);
             Assert.Equal(new[] { "2034", month.ToString("MM"), "1471", "5250000000" }, P(root, "Rok", "Miesiac", "KodUrzedu", "NIP"));
             Assert.Equal(new[] { "30", "50", "100", "5", "300", "23", "1100", "252", "20", "280", "1600" },
                 P(root, "P_10", "P_13", "P_15", "P_16", "P_17", "P_18", "P_19", "P_20", "P_31", "P_40", "P_41"));
+        }
+
+        [Fact]
+        public void Vat7_AddsEveryGroupOfARate()
+        {
+            var month = new DateTime(2034, 7, 1);
+            var f = Open("tabVAT7", month);
+            Db.Faktura(true, month, "FV", month.Month * 100);
+            foreach (var (op, vat) in new[] { ("5%", 0.05m), ("5%", 0.08m), ("23%", 0.23m), ("23%", 0.22m) })
+                Db.Linia(true, month, "FV", month.Month * 100, op, vat, 100m);
+
+            Click(f, "cmdVAT7");
+
+            Assert.Equal(new[] { "200", "13", "200", "45", "58", "400" }, P(Only(), "P_15", "P_16", "P_19", "P_20", "P_40", "P_41"));
         }
 
         [Fact]
@@ -57,6 +72,25 @@ namespace JPK.Tests
             Click(f, "cmdVAT7");
 
             Assert.Equal(new[] { net, vat, vat, net }, P(Only(), "P_19", "P_20", "P_40", "P_41"));
+        }
+
+        [Theory, InlineData(1, "tabVAT", "nutVATExecute", 0, "PodatekNalezny"), InlineData(2, "tabVAT", "nutVATExecute", 1, "PodatekNalezny"),
+            InlineData(3, "tabFaktury", "button2", -1, "WartoscFaktur"), InlineData(4, "tabVAT7", "cmdVAT7", -1, "P_40")]
+        public void EmptyMonth_WithAmpersandInCompany_WritesWellFormedFileWithZeroTotal(int m, string tab, string button, int version, string total)
+        {
+            var month = new DateTime(2035, m, 1);
+            var f = Open(tab, month);
+            if (version >= 0) Get<ComboBox>(f, "cbverVAT").SelectedIndex = version;
+            Settings["NazwaPelna"] = "Wod & Kan <Gdańsk>";
+            Settings["Ulica"] = "Długa & Krótka";
+
+            var seen = Click(f, button);
+
+            Assert.Equal("Zapisano plik - " + Files().Single(), Assert.Single(seen));
+            var root = Only();
+            Assert.Equal("Wod & Kan <Gdańsk>", root.Descendants().Single(e => e.Name.LocalName == "PelnaNazwa").Value);
+            Assert.Equal("Długa & Krótka", root.Descendants().Single(e => e.Name.LocalName == "Ulica").Value);
+            Assert.Equal("0", root.Descendants().Single(e => e.Name.LocalName == total).Value);
         }
 
         [Theory, InlineData("eksportVAT"), InlineData("eksportVAT_2"), InlineData("eksportFA"), InlineData("eksportWB"), InlineData("eksportVAT7")]
