@@ -313,14 +313,14 @@ namespace JPK
                                                 s.WriteLine("		 <ns:KwotaOperacji>" + fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_MA")).ToString(ni) + "</ns:KwotaOperacji>");
                                                 // SaldoOperacji is the running balance after the
                                                 // line, from the opening balance of 0.
-                                                s.WriteLine("		 <ns:SaldoOperacji>" + (tmpsaldoOperacji - fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_MA"))).ToString(ni) + "</ns:SaldoOperacji>");
                                                 tmpsaldoOperacji -= fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_MA"));
+                                                s.WriteLine("		 <ns:SaldoOperacji>" + tmpsaldoOperacji.ToString(ni) + "</ns:SaldoOperacji>");
                                             }
                                             if (fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_WN")) > 0)
                                             {
                                                 s.WriteLine("		 <ns:KwotaOperacji>" + fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_WN")).ToString(ni) + "</ns:KwotaOperacji>");
-                                                s.WriteLine("		 <ns:SaldoOperacji>" + (tmpsaldoOperacji + fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_WN"))).ToString(ni) + "</ns:SaldoOperacji>");
                                                 tmpsaldoOperacji += fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_WN"));
+                                                s.WriteLine("		 <ns:SaldoOperacji>" + tmpsaldoOperacji.ToString(ni) + "</ns:SaldoOperacji>");
                                             }
                                             tmpkwotaOperacjiMA = fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_MA"));
                                             tmpkwotaOperacjiWN = fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_WN"));
@@ -528,14 +528,14 @@ namespace JPK
                                                     if (fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_MA")) > 0)
                                                     {
                                                         s.WriteLine("		 <ns:KwotaOperacji>" + fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_MA")).ToString(ni) + "</ns:KwotaOperacji>");
-                                                        s.WriteLine("		 <ns:SaldoOperacji>" + (tmpsaldoOperacji - fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_MA"))).ToString(ni) + "</ns:SaldoOperacji>");
                                                         tmpsaldoOperacji -= fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_MA"));
+                                                        s.WriteLine("		 <ns:SaldoOperacji>" + tmpsaldoOperacji.ToString(ni) + "</ns:SaldoOperacji>");
                                                     }
                                                     if (fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_WN")) > 0)
                                                     {
                                                         s.WriteLine("		 <ns:KwotaOperacji>" + fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_WN")).ToString(ni) + "</ns:KwotaOperacji>");
-                                                        s.WriteLine("		 <ns:SaldoOperacji>" + (tmpsaldoOperacji + fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_WN"))).ToString(ni) + "</ns:SaldoOperacji>");
                                                         tmpsaldoOperacji += fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_WN"));
+                                                        s.WriteLine("		 <ns:SaldoOperacji>" + tmpsaldoOperacji.ToString(ni) + "</ns:SaldoOperacji>");
                                                     }
                                                     tmpkwotaOperacjiMA = fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_MA"));
                                                     tmpkwotaOperacjiWN = fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_WN"));
