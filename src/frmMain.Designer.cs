@@ -25,12 +25,12 @@ namespace JPK
             this.tabVAT = new System.Windows.Forms.TabPage();
             this.label1 = new System.Windows.Forms.Label();
             this.cbverVAT = new System.Windows.Forms.ComboBox();
-            this.nutVATExecute = new System.Windows.Forms.Button();
+            this.cmdVATExecute = new System.Windows.Forms.Button();
             this.tabFaktury = new System.Windows.Forms.TabPage();
-            this.button2 = new System.Windows.Forms.Button();
+            this.cmdFAExecute = new System.Windows.Forms.Button();
             this.tabRB = new System.Windows.Forms.TabPage();
             this.cbRachunkiList = new System.Windows.Forms.ComboBox();
-            this.button3 = new System.Windows.Forms.Button();
+            this.cmdWBExecute = new System.Windows.Forms.Button();
             this.tabVAT7 = new System.Windows.Forms.TabPage();
             this.cmdVAT7 = new System.Windows.Forms.Button();
             this.tabInfo = new System.Windows.Forms.TabPage();
@@ -163,7 +163,7 @@ namespace JPK
             // 
             this.tabVAT.Controls.Add(this.label1);
             this.tabVAT.Controls.Add(this.cbverVAT);
-            this.tabVAT.Controls.Add(this.nutVATExecute);
+            this.tabVAT.Controls.Add(this.cmdVATExecute);
             this.tabVAT.Name = "tabVAT";
             this.tabVAT.Text = "JPK_VAT";
             this.tabVAT.UseVisualStyleBackColor = true;
@@ -185,35 +185,35 @@ namespace JPK
             this.cbverVAT.Name = "cbverVAT";
             this.cbverVAT.Size = new System.Drawing.Size(160, 21);
             // 
-            // nutVATExecute
+            // cmdVATExecute
             // 
-            this.nutVATExecute.Location = new System.Drawing.Point(12, 50);
-            this.nutVATExecute.Name = "nutVATExecute";
-            this.nutVATExecute.Size = new System.Drawing.Size(248, 30);
-            this.nutVATExecute.Text = "Generuj plik JPK_VAT";
-            this.nutVATExecute.UseVisualStyleBackColor = true;
-            this.nutVATExecute.Click += new System.EventHandler(this.nutVATExecute_Click);
+            this.cmdVATExecute.Location = new System.Drawing.Point(12, 50);
+            this.cmdVATExecute.Name = "cmdVATExecute";
+            this.cmdVATExecute.Size = new System.Drawing.Size(248, 30);
+            this.cmdVATExecute.Text = "Generuj plik JPK_VAT";
+            this.cmdVATExecute.UseVisualStyleBackColor = true;
+            this.cmdVATExecute.Click += new System.EventHandler(this.cmdVATExecute_Click);
             // 
             // tabFaktury
             // 
-            this.tabFaktury.Controls.Add(this.button2);
+            this.tabFaktury.Controls.Add(this.cmdFAExecute);
             this.tabFaktury.Name = "tabFaktury";
             this.tabFaktury.Text = "JPK_FA";
             this.tabFaktury.UseVisualStyleBackColor = true;
             // 
-            // button2
+            // cmdFAExecute
             // 
-            this.button2.Location = new System.Drawing.Point(12, 15);
-            this.button2.Name = "button2";
-            this.button2.Size = new System.Drawing.Size(248, 30);
-            this.button2.Text = "Generuj plik JPK_FA";
-            this.button2.UseVisualStyleBackColor = true;
-            this.button2.Click += new System.EventHandler(this.button2_Click);
+            this.cmdFAExecute.Location = new System.Drawing.Point(12, 15);
+            this.cmdFAExecute.Name = "cmdFAExecute";
+            this.cmdFAExecute.Size = new System.Drawing.Size(248, 30);
+            this.cmdFAExecute.Text = "Generuj plik JPK_FA";
+            this.cmdFAExecute.UseVisualStyleBackColor = true;
+            this.cmdFAExecute.Click += new System.EventHandler(this.cmdFAExecute_Click);
             // 
             // tabRB
             // 
             this.tabRB.Controls.Add(this.cbRachunkiList);
-            this.tabRB.Controls.Add(this.button3);
+            this.tabRB.Controls.Add(this.cmdWBExecute);
             this.tabRB.Name = "tabRB";
             this.tabRB.Text = "JPK_WB";
             this.tabRB.UseVisualStyleBackColor = true;
@@ -225,14 +225,14 @@ namespace JPK
             this.cbRachunkiList.Name = "cbRachunkiList";
             this.cbRachunkiList.Size = new System.Drawing.Size(420, 21);
             // 
-            // button3
+            // cmdWBExecute
             // 
-            this.button3.Location = new System.Drawing.Point(12, 50);
-            this.button3.Name = "button3";
-            this.button3.Size = new System.Drawing.Size(248, 30);
-            this.button3.Text = "Generuj pliki JPK_WB";
-            this.button3.UseVisualStyleBackColor = true;
-            this.button3.Click += new System.EventHandler(this.button3_Click);
+            this.cmdWBExecute.Location = new System.Drawing.Point(12, 50);
+            this.cmdWBExecute.Name = "cmdWBExecute";
+            this.cmdWBExecute.Size = new System.Drawing.Size(248, 30);
+            this.cmdWBExecute.Text = "Generuj pliki JPK_WB";
+            this.cmdWBExecute.UseVisualStyleBackColor = true;
+            this.cmdWBExecute.Click += new System.EventHandler(this.cmdWBExecute_Click);
             // 
             // tabVAT7
             // 

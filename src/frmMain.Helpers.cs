@@ -59,7 +59,7 @@ namespace JPK
 
 
         ///
-        /// Zip function - needs SharpZibLib assembly from #Zip 
+        /// Zip function - needs SharpZipLib assembly from #Zip 
         ///
         /// Compression 0-9: 0 - very fast compression, no compression
         ///                                                 9 - very slow compression, max compression
@@ -185,7 +185,7 @@ namespace JPK
         /// The 32 KB buffer is disposed together with the wrapped stream, so the caller's stream is
         /// closed on return.
         /// </summary>
-        private static string GetChecksuSHA256mBuffered(Stream stream)
+        private static string GetChecksumSHA256Buffered(Stream stream)
         {
             using (BufferedStream bufferedStream = new BufferedStream(stream, 1024 * 32))
             {
@@ -197,7 +197,7 @@ namespace JPK
 
 
 
-        private void button2_Click(object sender, EventArgs e)
+        private void cmdFAExecute_Click(object sender, EventArgs e)
         {
             eksportFA(odPicker.Value, doPicker.Value);
         }
@@ -265,7 +265,7 @@ namespace JPK
             return _ret.Trim();
         }
 
-        private void button3_Click(object sender, EventArgs e)
+        private void cmdWBExecute_Click(object sender, EventArgs e)
         {
             eksportWB(odPicker.Value, doPicker.Value);
         }

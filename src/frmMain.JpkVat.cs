@@ -56,7 +56,7 @@ namespace JPK
                 using (StreamWriter outputFile = new StreamWriter(saveVATDlg.FileName, false, Encoding.UTF8))
                 {
 
-                    bool czyterazwda = Settings.Default.ZBYTwoda;
+                    bool zbytwoda = Settings.Default.ZBYTwoda;
 
                     outputFile.WriteLine("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
                     outputFile.WriteLine("<ns:JPK xmlns:ns=\"http://jpk.mf.gov.pl/wzor/2016/03/09/03094/\" xmlns:def=\"http://crd.gov.pl/xml/schematy/dziedzinowe/mf/2016/01/25/eD/DefinicjeTypy/\" >");
@@ -121,7 +121,7 @@ namespace JPK
 
                     tr = cn.BeginTransaction();
 
-                    if (czyterazwda)
+                    if (zbytwoda)
                     {
                         // Grouping by vat_op gives one row per invoice and VAT rate. An invoice
                         // with 8% and 23% items becomes two SprzedazWiersz rows with the same
@@ -171,18 +171,18 @@ namespace JPK
                     reader = cmd1st.ExecuteReader();
 
                     // Zdefiniowanie komendy do określenia nagłowka faktury
-                    FbCommand cmdholder = cn.CreateCommand();
-                    cmdholder.Transaction = tr;
-                    if (czyterazwda)
+                    FbCommand cmdOdbiorca = cn.CreateCommand();
+                    cmdOdbiorca.Transaction = tr;
+                    if (zbytwoda)
                     {
-                        cmdholder.CommandText = @"select nazwisko, kod_odb, imie, miasto, kod_pocz, ul_pl, ulica_nr, nip, regon,
+                        cmdOdbiorca.CommandText = @"select nazwisko, kod_odb, imie, miasto, kod_pocz, ul_pl, ulica_nr, nip, regon,
                                            ulica, nazwa1, nazwa2, nazwa3, nazwa4, nazwa5, poczta, czy_nota, czy_nab,
                                            n_nazwisko,n_imie,n_miasto, n_kod_pocz,n_poczta, n_ul_pl, n_ulica, n_ulica_nr
                                            from ODBIORCY_DATA(@dataw, @kod_odb)";
                     }
                     else
                     {
-                        cmdholder.CommandText = @"SELECT nazwisko, kod_odb, imie, miasto, kod_pocz, ul_pl, ulica_nr, nip, 
+                        cmdOdbiorca.CommandText = @"SELECT nazwisko, kod_odb, imie, miasto, kod_pocz, ul_pl, ulica_nr, nip, 
                                                        ulica, nazwa1, nazwa2, nazwa3, nazwa4, nazwa5, czy_nota, czy_nab,
                                                        n_nazwisko,n_imie,n_miasto, n_kod_pocz,n_poczta, n_ul_pl, n_ulica, n_ulica_nr
                                                        FROM SM_FAKTURA1 where ident_fakt = @ident and nr_fakt=@fakt and rok_fakt=@rok";
@@ -206,22 +206,22 @@ namespace JPK
                         FbDataReader odbiorca_reader;
                         // The same command object is reused for every row, so the previous row's
                         // parameters must be removed before adding new ones.
-                        cmdholder.Parameters.Clear();
-                        if (czyterazwda)
+                        cmdOdbiorca.Parameters.Clear();
+                        if (zbytwoda)
                         {
-                            cmdholder.Parameters.Add("dataw", reader.GetDateTime(reader.GetOrdinal("DATA_W")));
-                            cmdholder.Parameters.Add("kod_odb", reader.GetString(reader.GetOrdinal("KOD_ODB")));
+                            cmdOdbiorca.Parameters.Add("dataw", reader.GetDateTime(reader.GetOrdinal("DATA_W")));
+                            cmdOdbiorca.Parameters.Add("kod_odb", reader.GetString(reader.GetOrdinal("KOD_ODB")));
                         }
                         else
                         {
-                            cmdholder.Parameters.Add("ident", reader.GetString(reader.GetOrdinal("IDENT_FAKT")));
-                            cmdholder.Parameters.Add("fakt", reader.GetInt32(reader.GetOrdinal("NR_FAKT")));
-                            cmdholder.Parameters.Add("rok", reader.GetInt32(reader.GetOrdinal("ROK_FAKT")));
+                            cmdOdbiorca.Parameters.Add("ident", reader.GetString(reader.GetOrdinal("IDENT_FAKT")));
+                            cmdOdbiorca.Parameters.Add("fakt", reader.GetInt32(reader.GetOrdinal("NR_FAKT")));
+                            cmdOdbiorca.Parameters.Add("rok", reader.GetInt32(reader.GetOrdinal("ROK_FAKT")));
                         }
                        
                         // Opened once per register row and closed at the end of the loop body,
                         // before the next row's query runs.
-                        odbiorca_reader = cmdholder.ExecuteReader();
+                        odbiorca_reader = cmdOdbiorca.ExecuteReader();
                         // With no buyer row, the name and address stay empty and get the
                         // placeholders below.
                         bool jestOdbiorca = odbiorca_reader.Read();
@@ -257,10 +257,10 @@ namespace JPK
                             // Inny odbiorca
                             nOdb = odbiorca_reader.GetString(odbiorca_reader.GetOrdinal("N_NAZWISKO")).Trim() + " " + odbiorca_reader.GetString(odbiorca_reader.GetOrdinal("N_IMIE")).Trim();
                             // The SM_FAKTURA1 query selects no POCZTA or N_POCZTA column, so
-                            // czyterazwda must stay the first operand. Short-circuiting keeps
+                            // zbytwoda must stay the first operand. Short-circuiting keeps
                             // GetOrdinal from being called on a column that query lacks, which
                             // would throw.
-                            if (czyterazwda && !odbiorca_reader.IsDBNull(odbiorca_reader.GetOrdinal("N_POCZTA")) && odbiorca_reader.GetString(odbiorca_reader.GetOrdinal("N_POCZTA")).Trim().Length >0)
+                            if (zbytwoda && !odbiorca_reader.IsDBNull(odbiorca_reader.GetOrdinal("N_POCZTA")) && odbiorca_reader.GetString(odbiorca_reader.GetOrdinal("N_POCZTA")).Trim().Length >0)
                             {
                                 adresOdb = odbiorca_reader.GetString(odbiorca_reader.GetOrdinal("N_KOD_POCZ")).Trim() + " " + odbiorca_reader.GetString(odbiorca_reader.GetOrdinal("N_POCZTA")).Trim() + " " +
                                    odbiorca_reader.GetString(odbiorca_reader.GetOrdinal("N_MIASTO")).Trim() + " " + odbiorca_reader.GetString(odbiorca_reader.GetOrdinal("N_UL_PL")).Trim() + " " +
@@ -276,7 +276,7 @@ namespace JPK
                         else if (jestOdbiorca)
                         {
                             // Dane odbiorcy
-                            if (czyterazwda && !odbiorca_reader.IsDBNull(odbiorca_reader.GetOrdinal("NAZWA1")) && odbiorca_reader.GetString(odbiorca_reader.GetOrdinal("NAZWA1")).Trim().Length > 0)
+                            if (zbytwoda && !odbiorca_reader.IsDBNull(odbiorca_reader.GetOrdinal("NAZWA1")) && odbiorca_reader.GetString(odbiorca_reader.GetOrdinal("NAZWA1")).Trim().Length > 0)
                                 nOdb = odbiorca_reader.GetString(odbiorca_reader.GetOrdinal("NAZWA1")).Trim() + " " + odbiorca_reader.GetString(odbiorca_reader.GetOrdinal("NAZWA2")).Trim() + " " +
                                     odbiorca_reader.GetString(odbiorca_reader.GetOrdinal("NAZWA3")).Trim() + " " + odbiorca_reader.GetString(odbiorca_reader.GetOrdinal("NAZWA4")).Trim() + " " +
                                     odbiorca_reader.GetString(odbiorca_reader.GetOrdinal("NAZWA5")).Trim();
@@ -284,7 +284,7 @@ namespace JPK
                                 nOdb = odbiorca_reader.GetString(odbiorca_reader.GetOrdinal("NAZWISKO")).Trim() + " " + odbiorca_reader.GetString(odbiorca_reader.GetOrdinal("IMIE")).Trim();
 
 
-                            if (czyterazwda && !odbiorca_reader.IsDBNull(odbiorca_reader.GetOrdinal("POCZTA")) && odbiorca_reader.GetString(odbiorca_reader.GetOrdinal("POCZTA")).Trim().Length>0)
+                            if (zbytwoda && !odbiorca_reader.IsDBNull(odbiorca_reader.GetOrdinal("POCZTA")) && odbiorca_reader.GetString(odbiorca_reader.GetOrdinal("POCZTA")).Trim().Length>0)
                             {
                                 adresOdb = odbiorca_reader.GetString(odbiorca_reader.GetOrdinal("KOD_POCZ")).Trim() + " " + odbiorca_reader.GetString(odbiorca_reader.GetOrdinal("POCZTA")).Trim() + " " +
                                     odbiorca_reader.GetString(odbiorca_reader.GetOrdinal("MIASTO")).Trim() + " " + odbiorca_reader.GetString(odbiorca_reader.GetOrdinal("UL_PL")).Trim() + " " +
@@ -386,7 +386,7 @@ namespace JPK
                     FbCommand sumcmd = cn.CreateCommand();
                     sumcmd.Transaction = tr;
 
-                    if (czyterazwda)
+                    if (zbytwoda)
                     {
                         // Same tables, filter and date range as the main query, without grouping.
                         // Its VAT total therefore covers exactly the rows listed above.

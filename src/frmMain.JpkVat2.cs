@@ -32,7 +32,7 @@ namespace JPK
                 NumberFormatInfo provider = new NumberFormatInfo();
                 provider.NumberDecimalSeparator = ".";
 
-                string cssb = this.getDBCSconnection();
+                string connString = this.getDBCSconnection();
 
                 // The default name is stamped with the current local time as yyyyMMdd_HHmmss, so
                 // repeated exports do not collide.
@@ -57,7 +57,7 @@ namespace JPK
                 // declaration written on the first line.
                 using (StreamWriter sr = new StreamWriter(saveVATDlg.FileName, false, Encoding.UTF8))
                 {
-                    bool zbyt2da = Properties.Settings.Default.ZBYTwoda;
+                    bool zbytwoda = Properties.Settings.Default.ZBYTwoda;
 
 
 
@@ -106,7 +106,7 @@ namespace JPK
                     FbTransaction transaction = null;
                     string sql = string.Empty;
 
-                    conn = new FbConnection(cssb);
+                    conn = new FbConnection(connString);
                     logger.Info("Łączenie ...");
                     conn.Open();
                     logger.Info("Połączono ...");
@@ -115,7 +115,7 @@ namespace JPK
                     // The ZBYTwoda setting chooses between the faktura1/faktura2 tables and the
                     // sm_faktura1/sm_faktura2 tables. It also chooses the matching buyer lookup
                     // and control-total query below.
-                    if (zbyt2da)
+                    if (zbytwoda)
                     {
                         // Grouping by vat_op and vat gives one result row per invoice per rate. An
                         // invoice with both 8% and 23% lines becomes two SprzedazWiersz entries
@@ -161,14 +161,14 @@ namespace JPK
                     var reader = command1.ExecuteReader();
 
 
-                    // The buyer lookup depends on the table set. With zbyt2da it calls
+                    // The buyer lookup depends on the table set. With zbytwoda it calls
                     // ODBIORCY_DATA with the issue date and buyer code. Otherwise it reads the
                     // buyer fields from the invoice header row itself. The two column lists
                     // differ: only the first has regon and poczta.
                     FbCommand cmdOdb = conn.CreateCommand();
                     cmdOdb.Transaction = transaction;
 
-                    if (zbyt2da)
+                    if (zbytwoda)
                     {
                         cmdOdb.CommandText = @"select nazwisko, kod_odb, imie, miasto, kod_pocz, ul_pl, ulica_nr, nip, regon,
                                            ulica, nazwa1, nazwa2, nazwa3, nazwa4, nazwa5, poczta, czy_nota, czy_nab,
@@ -193,7 +193,7 @@ namespace JPK
                         // invoice's parameters must be cleared first. Otherwise the parameter
                         // names would clash.
                         cmdOdb.Parameters.Clear();
-                        if (zbyt2da)
+                        if (zbytwoda)
                         {
 
                             cmdOdb.Parameters.Add("dataw", reader.GetDateTime(reader.GetOrdinal("DATA_W")));
@@ -240,11 +240,11 @@ namespace JPK
                         if (czy_nab == 1)
                         {
                             nazwisko = readerOdb.GetString(readerOdb.GetOrdinal("N_NAZWISKO")).Trim() + " " + readerOdb.GetString(readerOdb.GetOrdinal("N_IMIE")).Trim();
-                            // N_POCZTA exists only in the ODBIORCY_DATA column list. The zbyt2da
+                            // N_POCZTA exists only in the ODBIORCY_DATA column list. The zbytwoda
                             // test must stay first so that short-circuiting skips
                             // GetOrdinal("N_POCZTA") on the SM_FAKTURA1 reader, where that column
                             // does not exist.
-                            if (zbyt2da && !readerOdb.IsDBNull(readerOdb.GetOrdinal("N_POCZTA")) && readerOdb.GetString(readerOdb.GetOrdinal("N_POCZTA")).Trim().Length > 0)
+                            if (zbytwoda && !readerOdb.IsDBNull(readerOdb.GetOrdinal("N_POCZTA")) && readerOdb.GetString(readerOdb.GetOrdinal("N_POCZTA")).Trim().Length > 0)
                             {
                                 adres = readerOdb.GetString(readerOdb.GetOrdinal("N_KOD_POCZ")).Trim() + " " +
                                     readerOdb.GetString(readerOdb.GetOrdinal("N_POCZTA")).Trim() + " " +
@@ -265,7 +265,7 @@ namespace JPK
                         }
                         else if (jestOdbiorca)
                         {
-                            if (zbyt2da)
+                            if (zbytwoda)
                             {
                                 // When NAZWA1 is filled, all five NAZWA parts are joined with
                                 // single spaces. Otherwise the name falls back to surname plus
@@ -284,10 +284,10 @@ namespace JPK
 
 
 
-                            // POCZTA is selected only in the zbyt2da query. Keep zbyt2da as the
+                            // POCZTA is selected only in the zbytwoda query. Keep zbytwoda as the
                             // first operand so GetOrdinal("POCZTA") never runs against the
                             // SM_FAKTURA1 reader.
-                            if (zbyt2da && !readerOdb.IsDBNull(readerOdb.GetOrdinal("POCZTA")) && readerOdb.GetString(readerOdb.GetOrdinal("POCZTA")).Trim().Length > 0)
+                            if (zbytwoda && !readerOdb.IsDBNull(readerOdb.GetOrdinal("POCZTA")) && readerOdb.GetString(readerOdb.GetOrdinal("POCZTA")).Trim().Length > 0)
                             {
                                 adres = readerOdb.GetString(readerOdb.GetOrdinal("KOD_POCZ")).Trim() + " " +
                                     readerOdb.GetString(readerOdb.GetOrdinal("POCZTA")).Trim() + " " +
@@ -441,7 +441,7 @@ namespace JPK
                     // written as 0.
                     FbCommand cmdCtrVAT = conn.CreateCommand();
                     cmdCtrVAT.Transaction = transaction;
-                    if (zbyt2da)
+                    if (zbytwoda)
                     {
                         cmdCtrVAT.CommandText = @"select
                                             sum(f.wartosc) as wartosc,
@@ -472,10 +472,10 @@ namespace JPK
                     cmdCtrVAT.Parameters.Clear();
                     cmdCtrVAT.Parameters.Add("data_w1", _oddata.Date);
                     cmdCtrVAT.Parameters.Add("data_w2", _dodata.Date);
-                    FbDataReader redCtrVAT = cmdCtrVAT.ExecuteReader();
-                    redCtrVAT.Read();
-                    sr.WriteLine("\t\t <ns:PodatekNalezny>" + (redCtrVAT.IsDBNull(1) ? 0 : redCtrVAT.GetDecimal(1)).ToString(provider) + "</ns:PodatekNalezny>");
-                    redCtrVAT.Close();
+                    FbDataReader readerCtrVAT = cmdCtrVAT.ExecuteReader();
+                    readerCtrVAT.Read();
+                    sr.WriteLine("\t\t <ns:PodatekNalezny>" + (readerCtrVAT.IsDBNull(1) ? 0 : readerCtrVAT.GetDecimal(1)).ToString(provider) + "</ns:PodatekNalezny>");
+                    readerCtrVAT.Close();
                     sr.WriteLine("\t\t</ns:SprzedazCtrl>");
 
 
@@ -504,7 +504,7 @@ namespace JPK
         /// Index 0 runs the older export. Index 1 and any other selection, including none (-1), run
         /// eksportVAT_2.
         /// </summary>
-        private void nutVATExecute_Click(object sender, EventArgs e)
+        private void cmdVATExecute_Click(object sender, EventArgs e)
         {
             switch (cbverVAT.SelectedIndex)
             {

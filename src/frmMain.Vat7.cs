@@ -69,7 +69,7 @@ namespace JPK
                         {
                             // Chooses which pair of invoice tables the sums are read from:
                             // faktura1/faktura2 when set, sm_faktura1/sm_faktura2 otherwise.
-                            bool sumujDwaDni = Properties.Settings.Default.ZBYTwoda;
+                            bool zbytwoda = Properties.Settings.Default.ZBYTwoda;
 
                             sw.WriteLine("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
                             sw.WriteLine("<Deklaracja>");
@@ -130,7 +130,7 @@ namespace JPK
                             // Both queries are the same apart from the table names. Notes
                             // (czy_nota = 0) are left out, and BETWEEN includes both the first and
                             // the last day.
-                            if (sumujDwaDni)
+                            if (zbytwoda)
                             {
                                 // vat_op is right-trimmed before it is compared, so stored labels
                                 // padded with spaces still match parameters such as "5%".
@@ -196,24 +196,24 @@ namespace JPK
                             // Rows are grouped by vat_op and vat. If one label has several vat
                             // values there are several rows, and their sums are added up before
                             // the element is written.
-                            FbDataReader reader5 = sqlCommand.ExecuteReader();
-                            while (reader5.Read())
+                            FbDataReader sqlReader = sqlCommand.ExecuteReader();
+                            while (sqlReader.Read())
                             {
                                 // A NULL or zero sum adds nothing, and a rate whose total is 0 is
                                 // left out of the file instead of being written as 0.
-                                if (!reader5.IsDBNull(reader5.GetOrdinal("wartosc")) &&
-                                    reader5.GetDecimal(reader5.GetOrdinal("wartosc")) != 0)
+                                if (!sqlReader.IsDBNull(sqlReader.GetOrdinal("wartosc")) &&
+                                    sqlReader.GetDecimal(sqlReader.GetOrdinal("wartosc")) != 0)
                                 {
                                     val_p10_wartosc += vat7round
-                                                          ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC")), 0, MidpointRounding.AwayFromZero)
-                                                          : reader5.GetDecimal(reader5.GetOrdinal("WARTOSC"));
+                                                          ? Math.Round(sqlReader.GetDecimal(sqlReader.GetOrdinal("WARTOSC")), 0, MidpointRounding.AwayFromZero)
+                                                          : sqlReader.GetDecimal(sqlReader.GetOrdinal("WARTOSC"));
                                 }
 
                                 logger.Info(string.Format("ZW. suma netto: {0}", val_p10_wartosc));
                             }
                             // Each reader must be closed before the command runs again, because
                             // the connection allows only one open reader per command here.
-                            reader5.Close();
+                            sqlReader.Close();
                             if (val_p10_wartosc != 0)
                                 sw.WriteLine("\t\t<P_10>" + val_p10_wartosc.ToString(provider) + "</P_10>");
 
@@ -225,20 +225,20 @@ namespace JPK
                             sqlCommand.Parameters.Add("vatopis", "0%");
 
                             logger.Info("Sprawdzenie sum kwot nett ze stawka vat: 0%");
-                            reader5 = sqlCommand.ExecuteReader();
-                            while (reader5.Read())
+                            sqlReader = sqlCommand.ExecuteReader();
+                            while (sqlReader.Read())
                             {
-                                if (!reader5.IsDBNull(reader5.GetOrdinal("wartosc")) &&
-                                    reader5.GetDecimal(reader5.GetOrdinal("wartosc")) != 0)
+                                if (!sqlReader.IsDBNull(sqlReader.GetOrdinal("wartosc")) &&
+                                    sqlReader.GetDecimal(sqlReader.GetOrdinal("wartosc")) != 0)
                                 {
                                     val_p13_wartosc += vat7round
-                                                          ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC")), 0, MidpointRounding.AwayFromZero)
-                                                          : reader5.GetDecimal(reader5.GetOrdinal("WARTOSC"));
+                                                          ? Math.Round(sqlReader.GetDecimal(sqlReader.GetOrdinal("WARTOSC")), 0, MidpointRounding.AwayFromZero)
+                                                          : sqlReader.GetDecimal(sqlReader.GetOrdinal("WARTOSC"));
                                 }
 
                                 logger.Info(string.Format("0% suma netto: {0}", val_p13_wartosc));
                             }
-                            reader5.Close();
+                            sqlReader.Close();
                             if (val_p13_wartosc != 0)
                                 sw.WriteLine("\t\t<P_13>" + val_p13_wartosc.ToString(provider) + "</P_13>");
 
@@ -248,15 +248,15 @@ namespace JPK
                             sqlCommand.Parameters.Add("vatopis", "5%");
 
                             logger.Info("Sprawdzenie sum kwot nett ze stawka vat: 5%");
-                            reader5 = sqlCommand.ExecuteReader();
-                            while (reader5.Read())
+                            sqlReader = sqlCommand.ExecuteReader();
+                            while (sqlReader.Read())
                             {
-                                if (!reader5.IsDBNull(reader5.GetOrdinal("wartosc")) &&
-                                    reader5.GetDecimal(reader5.GetOrdinal("wartosc")) != 0)
+                                if (!sqlReader.IsDBNull(sqlReader.GetOrdinal("wartosc")) &&
+                                    sqlReader.GetDecimal(sqlReader.GetOrdinal("wartosc")) != 0)
                                 {
                                     val_p15_wartosc += vat7round
-                                                          ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC")), 0, MidpointRounding.AwayFromZero)
-                                                          : reader5.GetDecimal(reader5.GetOrdinal("WARTOSC"));
+                                                          ? Math.Round(sqlReader.GetDecimal(sqlReader.GetOrdinal("WARTOSC")), 0, MidpointRounding.AwayFromZero)
+                                                          : sqlReader.GetDecimal(sqlReader.GetOrdinal("WARTOSC"));
                                 }
 
                                 logger.Info(string.Format("5% suma netto: {0}", val_p15_wartosc));
@@ -264,17 +264,17 @@ namespace JPK
                                 // For rates that carry tax, the net amount and the VAT amount are
                                 // tested and written on their own. A row with a non-zero net and
                                 // zero VAT writes only P_15.
-                                if (!reader5.IsDBNull(reader5.GetOrdinal("wartosc_vat")) &&
-                                    reader5.GetDecimal(reader5.GetOrdinal("wartosc_vat")) != 0)
+                                if (!sqlReader.IsDBNull(sqlReader.GetOrdinal("wartosc_vat")) &&
+                                    sqlReader.GetDecimal(sqlReader.GetOrdinal("wartosc_vat")) != 0)
                                 {
                                     val_p16_vat += vat7round
-                                                      ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC_VAT")), 0, MidpointRounding.AwayFromZero)
-                                                      : reader5.GetDecimal(reader5.GetOrdinal("WARTOSC_VAT"));
+                                                      ? Math.Round(sqlReader.GetDecimal(sqlReader.GetOrdinal("WARTOSC_VAT")), 0, MidpointRounding.AwayFromZero)
+                                                      : sqlReader.GetDecimal(sqlReader.GetOrdinal("WARTOSC_VAT"));
                                 }
 
                                 logger.Info(string.Format("5% suma vat: {0}", val_p16_vat));
                             }
-                            reader5.Close();
+                            sqlReader.Close();
                             if (val_p15_wartosc != 0)
                                 sw.WriteLine("\t\t<P_15>" + val_p15_wartosc.ToString(provider) + "</P_15>");
                             if (val_p16_vat != 0)
@@ -286,31 +286,31 @@ namespace JPK
                             sqlCommand.Parameters.Add("vatopis", "7%");
 
                             logger.Info("Sprawdzenie sum kwot nett ze stawka vat: 7%");
-                            reader5 = sqlCommand.ExecuteReader();
-                            while (reader5.Read())
+                            sqlReader = sqlCommand.ExecuteReader();
+                            while (sqlReader.Read())
                             {
-                                if (!reader5.IsDBNull(reader5.GetOrdinal("wartosc")) &&
-                                    reader5.GetDecimal(reader5.GetOrdinal("wartosc")) != 0)
+                                if (!sqlReader.IsDBNull(sqlReader.GetOrdinal("wartosc")) &&
+                                    sqlReader.GetDecimal(sqlReader.GetOrdinal("wartosc")) != 0)
                                 {
                                     // The 7% and 8% sums are combined after the 8% query.
                                     val_p17_wartosc += vat7round
-                                                          ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC")), 0, MidpointRounding.AwayFromZero)
-                                                          : reader5.GetDecimal(reader5.GetOrdinal("WARTOSC"));
+                                                          ? Math.Round(sqlReader.GetDecimal(sqlReader.GetOrdinal("WARTOSC")), 0, MidpointRounding.AwayFromZero)
+                                                          : sqlReader.GetDecimal(sqlReader.GetOrdinal("WARTOSC"));
                                 }
 
                                 logger.Info(string.Format("7% suma netto: {0}", val_p17_wartosc));
 
-                                if (!reader5.IsDBNull(reader5.GetOrdinal("wartosc_vat")) &&
-                                    reader5.GetDecimal(reader5.GetOrdinal("wartosc_vat")) != 0)
+                                if (!sqlReader.IsDBNull(sqlReader.GetOrdinal("wartosc_vat")) &&
+                                    sqlReader.GetDecimal(sqlReader.GetOrdinal("wartosc_vat")) != 0)
                                 {
                                     val_p18_vat += vat7round
-                                                      ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC_VAT")), 0, MidpointRounding.AwayFromZero)
-                                                      : reader5.GetDecimal(reader5.GetOrdinal("WARTOSC_VAT"));
+                                                      ? Math.Round(sqlReader.GetDecimal(sqlReader.GetOrdinal("WARTOSC_VAT")), 0, MidpointRounding.AwayFromZero)
+                                                      : sqlReader.GetDecimal(sqlReader.GetOrdinal("WARTOSC_VAT"));
                                 }
 
                                 logger.Info(string.Format("7% suma vat: {0}", val_p18_vat));
                             }
-                            reader5.Close();
+                            sqlReader.Close();
 
                             sqlCommand.Parameters.Clear();
                             sqlCommand.Parameters.Add("data_w1", _oddata.Date);
@@ -318,31 +318,31 @@ namespace JPK
                             sqlCommand.Parameters.Add("vatopis", "8%");
 
                             logger.Info("Sprawdzenie sum kwot nett ze stawka vat: 8%");
-                            reader5 = sqlCommand.ExecuteReader();
-                            while (reader5.Read())
+                            sqlReader = sqlCommand.ExecuteReader();
+                            while (sqlReader.Read())
                             {
-                                if (!reader5.IsDBNull(reader5.GetOrdinal("wartosc")) &&
-                                    reader5.GetDecimal(reader5.GetOrdinal("wartosc")) != 0)
+                                if (!sqlReader.IsDBNull(sqlReader.GetOrdinal("wartosc")) &&
+                                    sqlReader.GetDecimal(sqlReader.GetOrdinal("wartosc")) != 0)
                                 {
                                     val_p17_wartosc8 += vat7round
-                                                   ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC")), 0, MidpointRounding.AwayFromZero)
-                                                   : reader5.GetDecimal(reader5.GetOrdinal("WARTOSC"));
+                                                   ? Math.Round(sqlReader.GetDecimal(sqlReader.GetOrdinal("WARTOSC")), 0, MidpointRounding.AwayFromZero)
+                                                   : sqlReader.GetDecimal(sqlReader.GetOrdinal("WARTOSC"));
                                 }
 
                                 logger.Info(string.Format("8% suma netto: {0}", val_p17_wartosc8));
 
 
-                                if (!reader5.IsDBNull(reader5.GetOrdinal("wartosc_vat")) &&
-                                    reader5.GetDecimal(reader5.GetOrdinal("wartosc_vat")) != 0)
+                                if (!sqlReader.IsDBNull(sqlReader.GetOrdinal("wartosc_vat")) &&
+                                    sqlReader.GetDecimal(sqlReader.GetOrdinal("wartosc_vat")) != 0)
                                 {
                                     val_p18_vat8 += vat7round
-                                               ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC_VAT")), 0, MidpointRounding.AwayFromZero)
-                                               : reader5.GetDecimal(reader5.GetOrdinal("WARTOSC_VAT"));
+                                               ? Math.Round(sqlReader.GetDecimal(sqlReader.GetOrdinal("WARTOSC_VAT")), 0, MidpointRounding.AwayFromZero)
+                                               : sqlReader.GetDecimal(sqlReader.GetOrdinal("WARTOSC_VAT"));
                                 }
 
                                 logger.Info(string.Format("8% suma vat: {0}", val_p18_vat8));
                             }
-                            reader5.Close();
+                            sqlReader.Close();
 
                             // 7% and 8% are reported together: P_17 = net7 + net8 and P_18 = vat7
                             // + vat8. For example, 100 + 200 gives P_17 = 300. Both elements are
@@ -359,31 +359,31 @@ namespace JPK
                             sqlCommand.Parameters.Add("vatopis", "22%");
 
                             logger.Info("Sprawdzenie sum kwot nett ze stawka vat: 22%");
-                            reader5 = sqlCommand.ExecuteReader();
-                            while (reader5.Read())
+                            sqlReader = sqlCommand.ExecuteReader();
+                            while (sqlReader.Read())
                             {
-                                if (!reader5.IsDBNull(reader5.GetOrdinal("wartosc")) &&
-                                    reader5.GetDecimal(reader5.GetOrdinal("wartosc")) != 0)
+                                if (!sqlReader.IsDBNull(sqlReader.GetOrdinal("wartosc")) &&
+                                    sqlReader.GetDecimal(sqlReader.GetOrdinal("wartosc")) != 0)
                                 {
                                     val_p19_wartosc += vat7round
-                                                   ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC")), 0, MidpointRounding.AwayFromZero)
-                                                   : reader5.GetDecimal(reader5.GetOrdinal("WARTOSC"));
+                                                   ? Math.Round(sqlReader.GetDecimal(sqlReader.GetOrdinal("WARTOSC")), 0, MidpointRounding.AwayFromZero)
+                                                   : sqlReader.GetDecimal(sqlReader.GetOrdinal("WARTOSC"));
                                 }
 
                                 logger.Info(string.Format("22% suma netto: {0}", val_p19_wartosc));
 
 
-                                if (!reader5.IsDBNull(reader5.GetOrdinal("wartosc_vat")) &&
-                                    reader5.GetDecimal(reader5.GetOrdinal("wartosc_vat")) != 0)
+                                if (!sqlReader.IsDBNull(sqlReader.GetOrdinal("wartosc_vat")) &&
+                                    sqlReader.GetDecimal(sqlReader.GetOrdinal("wartosc_vat")) != 0)
                                 {
                                     val_p20_vat += vat7round
-                                               ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC_VAT")), 0, MidpointRounding.AwayFromZero)
-                                               : reader5.GetDecimal(reader5.GetOrdinal("WARTOSC_VAT"));
+                                               ? Math.Round(sqlReader.GetDecimal(sqlReader.GetOrdinal("WARTOSC_VAT")), 0, MidpointRounding.AwayFromZero)
+                                               : sqlReader.GetDecimal(sqlReader.GetOrdinal("WARTOSC_VAT"));
                                 }
 
                                 logger.Info(string.Format("22% suma vat: {0}", val_p20_vat));
                             }
-                            reader5.Close();
+                            sqlReader.Close();
 
                             sqlCommand.Parameters.Clear();
                             sqlCommand.Parameters.Add("data_w1", _oddata.Date);
@@ -391,30 +391,30 @@ namespace JPK
                             sqlCommand.Parameters.Add("vatopis", "23%");
 
                             logger.Info("Sprawdzenie sum kwot nett ze stawka vat: 23%");
-                            reader5 = sqlCommand.ExecuteReader();
-                            while (reader5.Read())
+                            sqlReader = sqlCommand.ExecuteReader();
+                            while (sqlReader.Read())
                             {
-                                if (!reader5.IsDBNull(reader5.GetOrdinal("wartosc")) &&
-                                    reader5.GetDecimal(reader5.GetOrdinal("wartosc")) != 0)
+                                if (!sqlReader.IsDBNull(sqlReader.GetOrdinal("wartosc")) &&
+                                    sqlReader.GetDecimal(sqlReader.GetOrdinal("wartosc")) != 0)
                                 {
                                     val_p19_wartosc23 += vat7round
-                                                   ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC")), 0, MidpointRounding.AwayFromZero)
-                                                   : reader5.GetDecimal(reader5.GetOrdinal("WARTOSC"));
+                                                   ? Math.Round(sqlReader.GetDecimal(sqlReader.GetOrdinal("WARTOSC")), 0, MidpointRounding.AwayFromZero)
+                                                   : sqlReader.GetDecimal(sqlReader.GetOrdinal("WARTOSC"));
                                 }
 
                                 logger.Info(string.Format("23% suma netto: {0}", val_p19_wartosc23));
 
-                                if (!reader5.IsDBNull(reader5.GetOrdinal("wartosc_vat")) &&
-                                    reader5.GetDecimal(reader5.GetOrdinal("wartosc_vat")) != 0)
+                                if (!sqlReader.IsDBNull(sqlReader.GetOrdinal("wartosc_vat")) &&
+                                    sqlReader.GetDecimal(sqlReader.GetOrdinal("wartosc_vat")) != 0)
                                 {
                                     val_p20_vat23 += vat7round
-                                               ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC_VAT")), 0, MidpointRounding.AwayFromZero)
-                                               : reader5.GetDecimal(reader5.GetOrdinal("WARTOSC_VAT"));
+                                               ? Math.Round(sqlReader.GetDecimal(sqlReader.GetOrdinal("WARTOSC_VAT")), 0, MidpointRounding.AwayFromZero)
+                                               : sqlReader.GetDecimal(sqlReader.GetOrdinal("WARTOSC_VAT"));
                                 }
 
                                 logger.Info(string.Format("23% suma vat: {0}", val_p20_vat23));
                             }
-                            reader5.Close();
+                            sqlReader.Close();
 
                             // 22% and 23% are combined the same way into P_19 and P_20.
                             if (val_p19_wartosc + val_p19_wartosc23 != 0 || val_p20_vat + val_p20_vat23 != 0)
@@ -431,21 +431,21 @@ namespace JPK
                             sqlCommand.Parameters.Add("vatopis", "oo");
 
                             logger.Info("Sprawdzenie sum kwot nett ze stawka vat: oo");
-                            reader5 = sqlCommand.ExecuteReader();
-                            while (reader5.Read())
+                            sqlReader = sqlCommand.ExecuteReader();
+                            while (sqlReader.Read())
                             {
-                                if (!reader5.IsDBNull(reader5.GetOrdinal("wartosc")) &&
-                                    reader5.GetDecimal(reader5.GetOrdinal("wartosc")) != 0)
+                                if (!sqlReader.IsDBNull(sqlReader.GetOrdinal("wartosc")) &&
+                                    sqlReader.GetDecimal(sqlReader.GetOrdinal("wartosc")) != 0)
                                 {
                                     val_p31_wartosc += vat7round
-                                                          ? Math.Round(reader5.GetDecimal(reader5.GetOrdinal("WARTOSC")), 0, MidpointRounding.AwayFromZero)
-                                                          : reader5.GetDecimal(reader5.GetOrdinal("WARTOSC"));
+                                                          ? Math.Round(sqlReader.GetDecimal(sqlReader.GetOrdinal("WARTOSC")), 0, MidpointRounding.AwayFromZero)
+                                                          : sqlReader.GetDecimal(sqlReader.GetOrdinal("WARTOSC"));
                                 }
 
                                 logger.Info(string.Format("PRN suma netto: {0}", val_p31_wartosc));
                             }
 
-                            reader5.Close();
+                            sqlReader.Close();
                             if (val_p31_wartosc != 0)
                                 sw.WriteLine("\t\t<P_31>" + val_p31_wartosc.ToString(provider) + "</P_31>");
 

@@ -29,9 +29,9 @@ namespace JPK
         private TabPage tabVAT7;
         private Label label1;
         private ComboBox cbverVAT;
-        private Button nutVATExecute;
-        private Button button2;
-        private Button button3;
+        private Button cmdVATExecute;
+        private Button cmdFAExecute;
+        private Button cmdWBExecute;
         private ComboBox cbRachunkiList;
         private Button cmdVAT7;
         private Label lblInformacje;
@@ -98,20 +98,20 @@ namespace JPK
         /// </summary>
         public string getDBCSconnection()
         {
-            string Strring_Out = String.Empty;
+            string connectionString = String.Empty;
 
             if (JPK.Properties.Settings.Default.OpcjeSzyfrowanie == true)
             {
                 // DataBaseCS must already end with a semicolon, since the password pair is
                 // appended directly without a separator.
-                Strring_Out = JPK.Properties.Settings.Default.DataBaseCS + String.Format("Password={0};", Odszyfruj(JPK.Properties.Settings.Default.BazaHaslo));
+                connectionString = JPK.Properties.Settings.Default.DataBaseCS + String.Format("Password={0};", Odszyfruj(JPK.Properties.Settings.Default.BazaHaslo));
             }
             else
             {
-                Strring_Out = JPK.Properties.Settings.Default.DataBaseCS + String.Format("Password={0};", JPK.Properties.Settings.Default.BazaHaslo);
+                connectionString = JPK.Properties.Settings.Default.DataBaseCS + String.Format("Password={0};", JPK.Properties.Settings.Default.BazaHaslo);
             }
 
-            return  Strring_Out;
+            return  connectionString;
         }
         /// <summary>
         /// Odszyfrowanie hasła dostępu do bazy danych

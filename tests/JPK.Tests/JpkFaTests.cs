@@ -31,7 +31,7 @@ namespace JPK.Tests
             Db.Linia(woda, d, "FV", nr, "23%", 0.23m, 100m);
             Db.Linia(woda, d, "FV", nr, "8%", 0.08m, 50m, woda ? (object)new { TYP = "C", CENA = 12.5m, PROCENT = 40m } : new { CENA = 12.5m, PROCENT = 40m });
 
-            var seen = Click(f, "button2");
+            var seen = Click(f, "cmdFAExecute");
 
             Assert.Equal("Zapisano plik - " + Files().Single(), Assert.Single(seen));
             var root = Only();
@@ -84,7 +84,7 @@ namespace JPK.Tests
             }
             Db.Faktura(woda, d, "ZK", nr + 13, naglowek: Db.Row(Sumy(-10m, -2.3m), new { K_IDENT_FAKT = "FV", K_NR_FAKT = nr + 1, K_ROK_FAKT = 2032 }));
 
-            Click(f, "button2");
+            Click(f, "cmdFAExecute");
 
             var root = Only();
             var zk = Faktura(root, $"ZK/{nr + 11}/2032");
@@ -105,7 +105,7 @@ namespace JPK.Tests
             Db.Faktura(true, d, "FV", month.Month * 100, naglowek: Sumy(6.15m, 1.41m));
             Db.Linia(true, d, "FV", month.Month * 100, "23%", 0.23m, 6.15m, new { CENA = 12.30m, PROCENT = 50m });
 
-            Click(f, "button2");
+            Click(f, "cmdFAExecute");
 
             var line = All(Only(), "FakturaWiersz").Single();
             Assert.Equal(price, V(line, "P_9A"));
@@ -134,7 +134,7 @@ namespace JPK.Tests
             }
             Db.Exec("delete from odbiorcy where kod_odb = @p0", kod[3]);
 
-            var seen = Click(f, "button2");
+            var seen = Click(f, "cmdFAExecute");
 
             var root = Only();
             string[] Buyer(int i) { var fa = Faktura(root, $"FV/{nr + i}/2032"); return new[] { V(fa, "P_3A"), V(fa, "P_3B"), V(fa, "P_5B") }; }

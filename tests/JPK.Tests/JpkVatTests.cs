@@ -32,7 +32,7 @@ namespace JPK.Tests
             Db.Faktura(woda, d.AddDays(1), "FV", month.Month * 100 + 2);
             Db.Linia(woda, d.AddDays(1), "FV", month.Month * 100 + 2, "23%", 0.23m, 200m);
 
-            var seen = Click(f, "nutVATExecute");
+            var seen = Click(f, "cmdVATExecute");
 
             Assert.Equal("Zapisano plik - " + Files().Single(), Assert.Single(seen));
             var root = Only();
@@ -61,7 +61,7 @@ namespace JPK.Tests
             Db.Faktura(woda, d, "FV", month.Month * 100 + 1);
             Db.Linia(woda, d, "FV", month.Month * 100 + 1, "23%", 0.23m, 300m);
 
-            var seen = Click(f, "nutVATExecute");
+            var seen = Click(f, "cmdVATExecute");
 
             Assert.Equal("Zapisano plik - " + Files().Single(), Assert.Single(seen));
             var root = Only();
@@ -91,7 +91,7 @@ namespace JPK.Tests
             Db.Faktura(true, d, "N", nr + 50, naglowek: new { CZY_NOTA = 1 });
             Db.Linia(true, d, "N", nr + 50, "23%", 0.23m, 1000m);
 
-            Click(f, "nutVATExecute");
+            Click(f, "cmdVATExecute");
 
             var root = Only();
             var rows = All(root, "SprzedazWiersz").ToDictionary(r => V(r, "NrDokumentu") ?? V(r, "DowodSprzedazy"));
@@ -118,7 +118,7 @@ namespace JPK.Tests
             Db.Linia(true, d, "FV", month.Month * 100, "23%", 0.23m, 10m);
             Db.Exec("delete from odbiorcy where kod_odb = @p0", kod);
 
-            var seen = Click(f, "nutVATExecute");
+            var seen = Click(f, "cmdVATExecute");
 
             var row = All(Only(), "SprzedazWiersz").Single();
             Assert.Equal(new[] { "BRAK NABYWCY", "BRAK ADRESU" }, new[] { V(row, "NazwaNabywcy") ?? V(row, "NazwaKontrahenta"), V(row, "AdresNabywcy") ?? V(row, "AdresKontrahenta") });
@@ -140,7 +140,7 @@ namespace JPK.Tests
                 Db.Linia(true, d, "FV", nr + i, "23%", 0.23m, 10m);
             }
 
-            Click(f, "nutVATExecute");
+            Click(f, "cmdVATExecute");
 
             Assert.Equal(new[] { "BRAK", "BRAK", "BRAK" }, All(Only(), "NrKontrahenta").Select(e => e.Value));
         }

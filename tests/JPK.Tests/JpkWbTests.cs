@@ -48,7 +48,7 @@ namespace JPK.Tests
             var f = Month(month, konto);
             Settings["NazwaPelna"] = "Wod & Kan";
 
-            var seen = Click(f, "button3");
+            var seen = Click(f, "cmdWBExecute");
 
             Assert.Equal(new[] { $"BRAK NABYWCY KOD_ODB: X{nr}\nSzczegóły w logu", "Zapisano" }, seen);
             Assert.StartsWith($"JPK_WB_{typ}_{d:yyyyMMdd}_", Path.GetFileName(Assert.Single(Files())));
@@ -80,12 +80,12 @@ namespace JPK.Tests
             Pozycja("A203303", d, "1", kod, "Wpłata", 10m, 0m);
             Pozycja("C203303", d.AddDays(1), "1", kod, "Zwrot", 0m, 20m);
 
-            Click(Month(month, pierwszy), "button3");
+            Click(Month(month, pierwszy), "cmdWBExecute");
 
             Assert.Equal("PL11111111111111111111111111", V(Only(), "NumerRachunku"));
             File.Delete(Files()[0]);
 
-            Click(Month(month, "<Wszystkie>"), "button3");
+            Click(Month(month, "<Wszystkie>"), "cmdWBExecute");
 
             Assert.Equal(new[] { "PL11111111111111111111111111", "PL22222222222222222222222222", "PL22222222222222222222222222" },
                 Files().Select(x => V(XDocument.Load(x).Root, "NumerRachunku")).OrderBy(x => x));

@@ -74,8 +74,8 @@ namespace JPK.Tests
             Assert.Equal(new[] { net, vat, vat, net }, P(Only(), "P_19", "P_20", "P_40", "P_41"));
         }
 
-        [Theory, InlineData(1, "tabVAT", "nutVATExecute", 0, "PodatekNalezny"), InlineData(2, "tabVAT", "nutVATExecute", 1, "PodatekNalezny"),
-            InlineData(3, "tabFaktury", "button2", -1, "WartoscFaktur"), InlineData(4, "tabVAT7", "cmdVAT7", -1, "P_40")]
+        [Theory, InlineData(1, "tabVAT", "cmdVATExecute", 0, "PodatekNalezny"), InlineData(2, "tabVAT", "cmdVATExecute", 1, "PodatekNalezny"),
+            InlineData(3, "tabFaktury", "cmdFAExecute", -1, "WartoscFaktur"), InlineData(4, "tabVAT7", "cmdVAT7", -1, "P_40")]
         public void EmptyMonth_WithAmpersandInCompany_WritesWellFormedFileWithZeroTotal(int m, string tab, string button, int version, string total)
         {
             var month = new DateTime(2035, m, 1);
