@@ -321,22 +321,22 @@ namespace JPK
                         // VAT element.
                         TKwoty _wartoscStawek = pobierzWartoscNetto(ref conn, ref trans, reader.GetString(reader.GetOrdinal("IDENT_FAKT")).Trim(),
                                                             reader.GetInt32(reader.GetOrdinal("NR_FAKT")),
-                                                            reader.GetInt32(reader.GetOrdinal("ROK_FAKT")), (decimal)0.23);
+                                                            reader.GetInt32(reader.GetOrdinal("ROK_FAKT")), 0.23m);
                         sw.WriteLine(String.Concat("\t\t <ns:P_13_1>", _wartoscStawek.netto.ToString(numberFormatInfo), "</ns:P_13_1>"));
                         sw.WriteLine(String.Concat("\t\t <ns:P_14_1>", _wartoscStawek.vat.ToString(numberFormatInfo), "</ns:P_14_1>"));
                         _wartoscStawek = pobierzWartoscNetto(ref conn, ref trans, reader.GetString(reader.GetOrdinal("IDENT_FAKT")).Trim(),
                                                             reader.GetInt32(reader.GetOrdinal("NR_FAKT")),
-                                                            reader.GetInt32(reader.GetOrdinal("ROK_FAKT")), (decimal)0.08);
+                                                            reader.GetInt32(reader.GetOrdinal("ROK_FAKT")), 0.08m);
                         sw.WriteLine(String.Concat("\t\t <ns:P_13_2>", _wartoscStawek.netto.ToString(numberFormatInfo), "</ns:P_13_2>"));
                         sw.WriteLine(String.Concat("\t\t <ns:P_14_2>", _wartoscStawek.vat.ToString(numberFormatInfo), "</ns:P_14_2>"));
                         _wartoscStawek = pobierzWartoscNetto(ref conn, ref trans, reader.GetString(reader.GetOrdinal("IDENT_FAKT")).Trim(),
                                                             reader.GetInt32(reader.GetOrdinal("NR_FAKT")),
-                                                            reader.GetInt32(reader.GetOrdinal("ROK_FAKT")), (decimal)0.05);
+                                                            reader.GetInt32(reader.GetOrdinal("ROK_FAKT")), 0.05m);
                         sw.WriteLine(String.Concat("\t\t <ns:P_13_3>", _wartoscStawek.netto.ToString(numberFormatInfo), "</ns:P_13_3>"));
                         sw.WriteLine(String.Concat("\t\t <ns:P_14_3>", _wartoscStawek.vat.ToString(numberFormatInfo), "</ns:P_14_3>"));
                         _wartoscStawek = pobierzWartoscNetto(ref conn, ref trans, reader.GetString(reader.GetOrdinal("IDENT_FAKT")).Trim(),
                                                             reader.GetInt32(reader.GetOrdinal("NR_FAKT")),
-                                                            reader.GetInt32(reader.GetOrdinal("ROK_FAKT")), (decimal)0.00);
+                                                            reader.GetInt32(reader.GetOrdinal("ROK_FAKT")), 0m);
                         sw.WriteLine(String.Concat("\t\t <ns:P_13_6>", _wartoscStawek.netto.ToString(numberFormatInfo), "</ns:P_13_6>"));
                         // The gross total is taken from the header column, not from the per-rate
                         // amounts, so any rounding difference between the two is carried into the
@@ -589,16 +589,16 @@ namespace JPK
                             // In net mode, the unit price is the price scaled by the line's
                             // percentage and rounded to 2 places. For example, a price of 10.00 at
                             // procent 50 gives 5.00. P_9A and P_9B get the same value.
-                            sw.WriteLine(String.Concat("\t\t <ns:P_9A>", (Math.Round((decimal)readerCtrl.GetDecimal(readerCtrl.GetOrdinal("CENA")) * (readerCtrl.GetDecimal(readerCtrl.GetOrdinal("PROCENT")) / 100), 2)).ToString(numberFormatInfo),"</ns:P_9A>"));
-                            sw.WriteLine(String.Concat("\t\t <ns:P_9B>", (Math.Round((decimal)readerCtrl.GetDecimal(readerCtrl.GetOrdinal("CENA")) * (readerCtrl.GetDecimal(readerCtrl.GetOrdinal("PROCENT")) / 100), 2)).ToString(numberFormatInfo),"</ns:P_9B>"));
+                            sw.WriteLine(String.Concat("\t\t <ns:P_9A>", (Math.Round(readerCtrl.GetDecimal(readerCtrl.GetOrdinal("CENA")) * (readerCtrl.GetDecimal(readerCtrl.GetOrdinal("PROCENT")) / 100), 2)).ToString(numberFormatInfo),"</ns:P_9A>"));
+                            sw.WriteLine(String.Concat("\t\t <ns:P_9B>", (Math.Round(readerCtrl.GetDecimal(readerCtrl.GetOrdinal("CENA")) * (readerCtrl.GetDecimal(readerCtrl.GetOrdinal("PROCENT")) / 100), 2)).ToString(numberFormatInfo),"</ns:P_9B>"));
                         }
                         else if (NettoBrutto == "1")
                         {
                             // In gross mode, VAT is taken out before scaling. For example, 12.30 /
                             // (1 + 0.23) = 10.00, and at procent 100 that is 10.00.
                             decimal tmpKwota = readerCtrl.GetDecimal(readerCtrl.GetOrdinal("CENA")) / (1 + readerCtrl.GetDecimal(readerCtrl.GetOrdinal("VAT")));
-                            sw.WriteLine(String.Concat("\t\t <ns:P_9A>", (Math.Round((decimal)tmpKwota * (readerCtrl.GetDecimal(readerCtrl.GetOrdinal("PROCENT")) / 100), 2)).ToString(numberFormatInfo),"</ns:P_9A>"));
-                            sw.WriteLine(String.Concat("\t\t <ns:P_9B>", (Math.Round((decimal)tmpKwota * (readerCtrl.GetDecimal(readerCtrl.GetOrdinal("PROCENT")) / 100), 2)).ToString(numberFormatInfo),"</ns:P_9B>"));
+                            sw.WriteLine(String.Concat("\t\t <ns:P_9A>", (Math.Round(tmpKwota * (readerCtrl.GetDecimal(readerCtrl.GetOrdinal("PROCENT")) / 100), 2)).ToString(numberFormatInfo),"</ns:P_9A>"));
+                            sw.WriteLine(String.Concat("\t\t <ns:P_9B>", (Math.Round(tmpKwota * (readerCtrl.GetDecimal(readerCtrl.GetOrdinal("PROCENT")) / 100), 2)).ToString(numberFormatInfo),"</ns:P_9B>"));
                         }
 
                         sw.WriteLine("\t\t <ns:P_10>0</ns:P_10>");

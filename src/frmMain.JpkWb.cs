@@ -48,15 +48,15 @@ namespace JPK
                     // 1234.5m is written as "1234.5" and never as "1234,5".
                     ni.NumberDecimalSeparator = ".";
                     string cs = getDBCSconnection();
-                    string plikexport = Properties.Settings.Default.OutputDir;
+                    string katalogexport = Properties.Settings.Default.OutputDir;
                     string plik = "plik.xml";
-                    saveVATDlg.InitialDirectory = plikexport;
+                    saveVATDlg.InitialDirectory = katalogexport;
                     saveVATDlg.FileName = plik;
                     // Cancelling the dialog returns the empty string before any connection is
                     // opened. The file name typed in the dialog is ignored; only its directory is
                     // kept, because every file name is generated below.
                     if (saveVATDlg.ShowDialog() != DialogResult.OK) return resultFileName;
-                    plikexport = Path.GetDirectoryName(saveVATDlg.FileName);
+                    katalogexport = Path.GetDirectoryName(saveVATDlg.FileName);
                     // This setting selects where the counterparty data for each statement line
                     // comes from. When true, it is read from ODBIORCY_DATA by date and KOD_ODB.
                     // When false, it is read from SM_FAKTURA1 by the invoice key on the line.
@@ -110,7 +110,7 @@ namespace JPK
                             // must be a Windows path without a trailing separator.
                             // GetDirectoryName already strips the trailing separator except at a
                             // drive root.
-                            using (StreamWriter s = new StreamWriter(plikexport + "\\" + plik, false, Encoding.UTF8))
+                            using (StreamWriter s = new StreamWriter(katalogexport + "\\" + plik, false, Encoding.UTF8))
                             {
                                 s.WriteLine("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
                                 s.WriteLine("<ns:JPK xmlns:ns=\"http://jpk.mf.gov.pl/wzor/2016/03/09/03092/\" xmlns:def=\"http://crd.gov.pl/xml/schematy/dziedzinowe/mf/2016/01/25/eD/DefinicjeTypy/\" >");
@@ -159,8 +159,6 @@ namespace JPK
                                 // SUMA_WN 1500.00 and SUMA_MA 400.25 give SaldoKoncowe 1099.75.
                                 s.WriteLine("		 <ns:SaldoPoczatkowe>0</ns:SaldoPoczatkowe>");
                                 decimal tmpsaldoOperacji = 0;
-                                decimal tmpkwotaOperacjiWN = 0;
-                                decimal tmpkwotaOperacjiMA = 0;
                                 s.WriteLine("		 <ns:SaldoKoncowe>" + (fbr.GetDecimal(fbr.GetOrdinal("SUMA_WN")) - fbr.GetDecimal(fbr.GetOrdinal("SUMA_MA"))).ToString(ni) + "</ns:SaldoKoncowe>");
                                 s.WriteLine("		</ns:Salda>");
                                 //Szczegóły
@@ -322,8 +320,6 @@ namespace JPK
                                                 tmpsaldoOperacji += fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_WN"));
                                                 s.WriteLine("		 <ns:SaldoOperacji>" + tmpsaldoOperacji.ToString(ni) + "</ns:SaldoOperacji>");
                                             }
-                                            tmpkwotaOperacjiMA = fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_MA"));
-                                            tmpkwotaOperacjiWN = fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_WN"));
                                             s.WriteLine("		</ns:WyciagWiersz>");
                                         }
                                     }
@@ -387,7 +383,7 @@ namespace JPK
                                 {
                                     // The file naming is the same as for a single account.
                                     plik = string.Format("JPK_WB_{0}_{1}_{2}_{3}_{4}.xml", fbr.GetString(fbr.GetOrdinal("TYP_DOW")), fbr.GetDateTime(fbr.GetOrdinal("DATA_DOW")).ToString("yyyyMMdd"), fbr.GetString(fbr.GetOrdinal("KOD_DOW")).Trim(), fbr.GetInt32(fbr.GetOrdinal("NR_DOW")), DateTime.Now.ToString("yyyyMMdd_HHmmss"));
-                                    using (StreamWriter s = new StreamWriter(plikexport + "\\" + plik, false, Encoding.UTF8))
+                                    using (StreamWriter s = new StreamWriter(katalogexport + "\\" + plik, false, Encoding.UTF8))
                                     {
                                         s.WriteLine("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
                                         s.WriteLine("<ns:JPK xmlns:ns=\"http://jpk.mf.gov.pl/wzor/2016/03/09/03092/\" xmlns:def=\"http://crd.gov.pl/xml/schematy/dziedzinowe/mf/2016/01/25/eD/DefinicjeTypy/\" >");
@@ -424,8 +420,6 @@ namespace JPK
                                         s.WriteLine("		<ns:Salda>");
                                         s.WriteLine("		 <ns:SaldoPoczatkowe>0</ns:SaldoPoczatkowe>");
                                         decimal tmpsaldoOperacji = 0;
-                                        decimal tmpkwotaOperacjiWN = 0;
-                                        decimal tmpkwotaOperacjiMA = 0;
                                         s.WriteLine("		 <ns:SaldoKoncowe>" + (fbr.GetDecimal(fbr.GetOrdinal("SUMA_WN")) - fbr.GetDecimal(fbr.GetOrdinal("SUMA_MA"))).ToString(ni) + "</ns:SaldoKoncowe>");
                                         s.WriteLine("		</ns:Salda>");
                                         //Szczegóły
@@ -537,8 +531,6 @@ namespace JPK
                                                         tmpsaldoOperacji += fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_WN"));
                                                         s.WriteLine("		 <ns:SaldoOperacji>" + tmpsaldoOperacji.ToString(ni) + "</ns:SaldoOperacji>");
                                                     }
-                                                    tmpkwotaOperacjiMA = fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_MA"));
-                                                    tmpkwotaOperacjiWN = fbrec.GetDecimal(fbrec.GetOrdinal("OBROTY_WN"));
                                                     s.WriteLine("		</ns:WyciagWiersz>");
                                                 }
                                             }
